@@ -83,7 +83,7 @@ namespace LorneNor
         /// the message contains a colon and the top schema file names another schema through
         /// schemaLocation.
         /// </summary>
-        private void validacaoMsg(object sender, ValidationEventArgs args)
+        protected void validacaoMsg(object sender, ValidationEventArgs args)
         {
             string xFieldName = null;
             bXmlValid = false;

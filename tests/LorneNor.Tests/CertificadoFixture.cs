@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LorneNor.Tests
+{
+    /// <summary>
+    /// Cria com o openssl um certificado no padrão ICP-Brasil (entidade final, assinatura digital
+    /// e não-repúdio, pontos de CRL e CNPJ no otherName 2.16.76.1.3.3), instala-o pelo
+    /// ComunicadorSefaz como o ERP faz e, ao final, remove-o pelo mesmo caminho.
+    /// </summary>
+    public class CertificadoFixture : IDisposable
+    {
+        public const string Senha = "senha123";
+        public const string Extensoes = "basicConstraints=critical,CA:FALSE\n" +
+                                        "keyUsage=critical,digitalSignature,nonRepudiation\n" +
+                                        "crlDistributionPoints=URI:http://127.0.0.1/ac.crl\n" +
+                                        "subjectAltName=otherName:2.16.76.1.3.3;PRINTABLESTRING:12345678000195";
+
+        public readonly string Pasta = Path.Combine(Path.GetTempPath(), "LorneNorTestes" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public readonly ComunicadorSefaz Comunicador = new ComunicadorSefaz();
+        public readonly string Pfx;
+        public readonly string Subject;
+
+        public CertificadoFixture()
+        {
+            Directory.CreateDirectory(Pasta);
+            Pfx = CriaPfx("principal", Extensoes);
+            Subject = new X509Certificate2(Pfx, Senha).Subject;
+            Assert.Equal("Certificado instalado com sucesso!", Comunicador.ManipulaCertificado("I", Pfx, Senha, ""));
+        }
+
+        /// <summary>
+        /// Gera &lt;pasta&gt;/&lt;nome&gt;.pfx, com a senha de teste, um Subject único e as extensões dadas.
+        /// </summary>
+        public string CriaPfx(string pNome, string pExtensoes, string pValidade = "-days 365")
+        {
+            string vBase = Path.Combine(Pasta, pNome);
+            File.WriteAllText(vBase + ".cnf", "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
+            Openssl("req -x509 -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".pem " + pValidade +
+                    " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"" +
+                    " -config " + vBase + ".cnf -extensions v3");
+            Openssl("pkcs12 -export -in " + vBase + ".pem -inkey " + vBase + ".key -out " + vBase + ".pfx -passout pass:" + Senha +
+                    " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            return vBase + ".pfx";
+        }
+
+        private static void Openssl(string pArgumentos)
+        {
+            ProcessStartInfo vInfo = new ProcessStartInfo("openssl", pArgumentos) { UseShellExecute = false, RedirectStandardError = true };
+            using (Process vProcesso = Process.Start(vInfo))
+            {
+                string vErro = vProcesso.StandardError.ReadToEnd();
+                vProcesso.WaitForExit();
+                if (vProcesso.ExitCode != 0)
+                    throw new Exception("openssl " + pArgumentos + ": " + vErro);
+            }
+        }
+
+        public void Dispose()
+        {
+            Comunicador.ManipulaCertificado("D", "", "", Subject);
+            Directory.Delete(Pasta, true);
+        }
+    }
+
+    [CollectionDefinition("Certificado")]
+    public class CertificadoCollection : ICollectionFixture<CertificadoFixture> { }
+}
