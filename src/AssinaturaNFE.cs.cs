@@ -31,7 +31,10 @@ namespace LorneNor
             Certificado = X509Utilities.GetCertificateBySubject(pNomeCertificado);
 
             if (Certificado == null)
+            {
                 vErro = "Selecione o certificado a ser utilizado na assinatura";
+                return;
+            }
 
             // The expiry date string is parsed with the current culture; a certificate past its
             // expiry stops signing here, before any extension checks.
@@ -555,15 +558,10 @@ namespace LorneNor
                     //Assinatura genérica para EFD / ECD / ECF /
                     //Garante que não exista Signature no XML antes da assinatura
                     XmlNodeList _signilist = xmlDoc.DocumentElement.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#");
-                    if (_signilist.Count > 0)
-                    {
-                        // Removing items while enumerating the live list changes it under the
-                        // loop.
-                        foreach (XmlNode item in _signilist)
-                        {
-                            xmlDoc.DocumentElement.RemoveChild(item);
-                        }
-                    }
+                    // Removes old signatures from the end backwards, because the list is live
+                    // and shrinks as nodes are removed.
+                    for (int i = _signilist.Count - 1; i >= 0; i--)
+                        _signilist[i].ParentNode.RemoveChild(_signilist[i]);
                     string vreferenciaURI = "";
                     XmlNode _signiXmlList;
                     // A single element carrying Id becomes the reference target. With none, or

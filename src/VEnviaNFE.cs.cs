@@ -21,9 +21,9 @@ namespace LorneNor
         public static bool vProblemaTLS = false;
 
         public static string vRespostaWS;
-        public static string vMunicipioNFSE;
+        public static string vMunicipioNFSE = "";
         public static int vVersaoServico;
-        public static string vSecretariaNFSe;
+        public static string vSecretariaNFSe = "";
 
         [DllImport("EFDReinf.dll")]
         private extern static string Processar(Int32 codTransacao, Int32 servico, string url, string dirSchema, string xmlHeader, string xmlBody, string certificadoNome, Boolean traceProc, string defaultProxy, string enderecoProxy, string usuarioProxy, string senhaProxy);

@@ -35,15 +35,22 @@ namespace LorneNor.Tests
         }
 
         /// <summary>
-        /// Gera &lt;pasta&gt;/&lt;nome&gt;.pfx, com a senha de teste, um Subject único e as extensões dadas.
+        /// Gera &lt;pasta&gt;/&lt;nome&gt;.pfx, com a senha de teste, um Subject único, as extensões dadas
+        /// e a validade de pInicio a pFim (por omissão, de ontem a um ano).
         /// </summary>
-        public string CriaPfx(string pNome, string pExtensoes, string pValidade = "-days 365")
+        public string CriaPfx(string pNome, string pExtensoes, DateTime? pInicio = null, DateTime? pFim = null)
         {
             string vBase = Path.Combine(Pasta, pNome);
-            File.WriteAllText(vBase + ".cnf", "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
-            Openssl("req -x509 -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".pem " + pValidade +
-                    " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"" +
-                    " -config " + vBase + ".cnf -extensions v3");
+            File.WriteAllText(vBase + ".cnf", "[ca]\ndefault_ca=ac\n[ac]\ndatabase=" + vBase + ".idx\nnew_certs_dir=" + Pasta +
+                              "\nrand_serial=yes\ndefault_md=sha256\npreserve=yes\npolicy=politica\n" +
+                              "[politica]\ncountryName=optional\norganizationName=optional\ncommonName=supplied\n" +
+                              "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
+            File.WriteAllText(vBase + ".idx", "");
+            Openssl("req -new -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".csr -config " + vBase + ".cnf" +
+                    " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"");
+            Openssl("ca -batch -selfsign -notext -config " + vBase + ".cnf -keyfile " + vBase + ".key -in " + vBase + ".csr -out " + vBase + ".pem" +
+                    " -startdate " + (pInicio ?? DateTime.UtcNow.AddDays(-1)).ToString("yyyyMMddHHmmss") + "Z" +
+                    " -enddate " + (pFim ?? DateTime.UtcNow.AddDays(365)).ToString("yyyyMMddHHmmss") + "Z -extensions v3");
             Openssl("pkcs12 -export -in " + vBase + ".pem -inkey " + vBase + ".key -out " + vBase + ".pfx -passout pass:" + Senha +
                     " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
             return vBase + ".pfx";
