@@ -753,9 +753,9 @@ namespace LorneNor
          
 
         /// <summary>
-        /// Builds an enveloped XML-DSig signature with the default algorithms of SignedXml
-        /// (RSA-SHA1 signature, SHA-1 digest) and inclusive C14N. It returns the Signature element
-        /// without inserting it.
+        /// Builds an enveloped XML-DSig signature with RSA-SHA1 signature, SHA-1 digest and
+        /// inclusive C14N, set explicitly because SignedXml's defaults are SHA-256 since .NET 4.7.1.
+        /// It returns the Signature element without inserting it.
         /// </summary>
         public XmlElement EfetuaAssinaturaDigital(ref XmlElement ElementoNFe, string StrReferencia)
         {
@@ -775,6 +775,8 @@ namespace LorneNor
 
             XmlDsigC14NTransform c14n = new XmlDsigC14NTransform();
             reference.AddTransform(c14n);
+            reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
+            signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
             //define o certificado que será utilizado para a geração da assinatura
             signedXml.SigningKey = Certificado.PrivateKey;

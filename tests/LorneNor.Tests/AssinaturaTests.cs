@@ -67,6 +67,8 @@ namespace LorneNor.Tests
             {
                 Assert.Equal("NFe", vAssinatura.ParentNode.LocalName);
                 Assert.Equal("#" + vAssinatura.ParentNode["infNFe"].GetAttribute("Id"), Referencia(vAssinatura));
+                Assert.Equal(SignedXml.XmlDsigRSASHA1Url, ((XmlElement)vAssinatura.GetElementsByTagName("SignatureMethod", DSig)[0]).GetAttribute("Algorithm"));
+                Assert.Equal(SignedXml.XmlDsigSHA1Url, ((XmlElement)vAssinatura.GetElementsByTagName("DigestMethod", DSig)[0]).GetAttribute("Algorithm"));
             }
 
             // Assinar de novo troca as assinaturas, sem acumular

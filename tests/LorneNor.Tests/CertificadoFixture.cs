@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -45,14 +46,20 @@ namespace LorneNor.Tests
                               "\nrand_serial=yes\ndefault_md=sha256\npreserve=yes\npolicy=politica\n" +
                               "[politica]\ncountryName=optional\norganizationName=optional\ncommonName=supplied\n" +
                               "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
-            File.WriteAllText(vBase + ".idx", "");
-            Openssl("req -new -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".csr -config " + vBase + ".cnf" +
-                    " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"");
-            Openssl("ca -batch -selfsign -notext -config " + vBase + ".cnf -keyfile " + vBase + ".key -in " + vBase + ".csr -out " + vBase + ".pem" +
-                    " -startdate " + (pInicio ?? DateTime.UtcNow.AddDays(-1)).ToString("yyyyMMddHHmmss") + "Z" +
-                    " -enddate " + (pFim ?? DateTime.UtcNow.AddDays(365)).ToString("yyyyMMddHHmmss") + "Z -extensions v3");
-            Openssl("pkcs12 -export -in " + vBase + ".pem -inkey " + vBase + ".key -out " + vBase + ".pfx -passout pass:" + Senha +
-                    " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            // O repositório do Mono não devolve a chave privada quando o expoente D começa por um
+            // byte zero: essas chaves são sorteadas de novo.
+            do
+            {
+                File.WriteAllText(vBase + ".idx", "");
+                Openssl("req -new -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".csr -config " + vBase + ".cnf" +
+                        " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"");
+                Openssl("ca -batch -selfsign -notext -config " + vBase + ".cnf -keyfile " + vBase + ".key -in " + vBase + ".csr -out " + vBase + ".pem" +
+                        " -startdate " + (pInicio ?? DateTime.UtcNow.AddDays(-1)).ToString("yyyyMMddHHmmss") + "Z" +
+                        " -enddate " + (pFim ?? DateTime.UtcNow.AddDays(365)).ToString("yyyyMMddHHmmss") + "Z -extensions v3");
+                Openssl("pkcs12 -export -in " + vBase + ".pem -inkey " + vBase + ".key -out " + vBase + ".pfx -passout pass:" + Senha +
+                        " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            }
+            while (((RSA)new X509Certificate2(vBase + ".pfx", Senha, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true).D[0] == 0);
             return vBase + ".pfx";
         }
 
