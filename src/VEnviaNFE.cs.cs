@@ -676,7 +676,7 @@ namespace LorneNor
 
                     ValidadorXmlSchema vSchema = new ValidadorXmlSchema();
                     vRet = vSchema.ValidaSchemaXML(ref vXmlValida, pDirSchema);
-                    if (vRet != "Validação do SCHEMA executado com sucesso!")
+                    if (vRet != "Validação do SCHEMA executado com sucesso!" && vRet != "Não há validação de SCHEMA para o XML!")
                     {
                         throw new Exception(vRet);
                     }
