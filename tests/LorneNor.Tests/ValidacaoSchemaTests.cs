@@ -1,0 +1,115 @@
+using System;
+using System.Xml;
+using Xunit;
+
+namespace LorneNor.Tests
+{
+    /// <summary>
+    /// ValidaSchemaXML com os schemas de MegaNFE ao lado da LorneNor.dll (pasta padrão, pDirSchema
+    /// vazio).
+    /// </summary>
+    [Collection("Certificado")]
+    public class ValidacaoSchemaTests
+    {
+        private const string Sucesso = "Validação do SCHEMA executado com sucesso!";
+        private readonly CertificadoFixture vFixture;
+
+        public ValidacaoSchemaTests(CertificadoFixture pFixture)
+        {
+            vFixture = pFixture;
+        }
+
+        private static string Valida(string pXml)
+        {
+            XmlDocument vDoc = new XmlDocument();
+            vDoc.LoadXml(pXml);
+            return new ValidadorXmlSchema().ValidaSchemaXML(ref vDoc, "");
+        }
+
+        private static string Erro(string pXml)
+        {
+            return Assert.Throws<Exception>(() => Valida(pXml)).Message;
+        }
+
+        [Theory]
+        [InlineData("consStatServ", false)]
+        [InlineData("enviNFe", true)]
+        [InlineData("consReciNFe", false)]
+        [InlineData("consSitNFe", false)]
+        [InlineData("inutNFe", true)]
+        [InlineData("envEventoCCe", true)]
+        [InlineData("envEventoCanc", true)]
+        [InlineData("envEventoConfRecebto", true)]
+        [InlineData("consNFeDest", false)]
+        [InlineData("downloadNFe", false)]
+        [InlineData("distDFeInt", false)]
+        [InlineData("enviCTe", true)]
+        [InlineData("consReciCTe", false)]
+        [InlineData("consSitCTe", false)]
+        [InlineData("cancCTe", true)]
+        [InlineData("inutCTe", true)]
+        [InlineData("consStatServCte", false)]
+        [InlineData("eventoCTe", true)]
+        [InlineData("CTeOS", true)]
+        [InlineData("enviMDFe", true)]
+        [InlineData("consReciMDFe", false)]
+        [InlineData("consSitMDFe", false)]
+        [InlineData("eventoMDFeCanc", true)]
+        [InlineData("eventoMDFeEnc", true)]
+        [InlineData("consStatServMDFe", false)]
+        public void MensagemDeExemploAtendeAoSchema(string pNome, bool pAssina)
+        {
+            Assert.Equal(Sucesso, Valida(Mensagens.Le(pNome, pAssina ? vFixture.Subject : null)));
+        }
+
+        [Fact]
+        public void ErroTrazADocumentacaoDaTagEOValorInformado()
+        {
+            // o valor só é lido quando há um "/>" depois da tag: aqui, os da assinatura
+            string vErro = Erro(Mensagens.Le("envEventoCanc", vFixture.Subject).Replace("<nProt>143240000000002<", "<nProt>14324<"));
+            Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/nfe:nProt' element", vErro);
+            Assert.Contains(" ** Informações da Tag: Número do Protocolo de Status da NF-e", vErro);
+            Assert.Contains(" ** Valor informado no XML: 14324", vErro);
+        }
+
+        [Fact]
+        public void DetalheDoEventoEModalSaoValidadosPeloSeuSchema()
+        {
+            // detEvento e infModal são abertos no envelope: só o schema do detalhe/modal recusa
+            string vErro = Erro(Mensagens.Le("eventoCTe", vFixture.Subject).Replace("<nProt>143240000000003<", "<nProt>1432400<"));
+            Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/cte:nProt' element", vErro);
+            Assert.Contains(" ** Informações da Tag: Número do Protocolo de Autorização do CT-e", vErro);
+
+            vErro = Erro(Mensagens.Le("enviMDFe", vFixture.Subject).Replace("<placa>ABC1D23<", "<placa>ABC-1234<"));
+            Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/mdfe:placa' element", vErro);
+            Assert.Contains(" ** Informações da Tag: Placa do veículo", vErro);
+        }
+
+        [Fact]
+        public void SemVersaoSemArquivoDeSchemaOuSemVerificacao()
+        {
+            Assert.Equal("Não há validação de SCHEMA para o XML!", Valida(Mensagens.Le("ConsCad")));
+            Assert.Equal("Erro na validação do SCHEMA: consStatServ_v = 'consStatServ_v3.10.xsd' Arquivo de SCHEMA não encontrado\n",
+                         Erro(Mensagens.Le("consStatServ").Replace("versao=\"4.00\"", "versao=\"3.10\"")));
+            Assert.Equal("Erro na validação do SCHEMA: Não foi possível identificar a versão da mensagem\n\n",
+                         Erro(Mensagens.Le("consSitMDFe").Replace(" versao=\"3.00\"", "")));
+        }
+
+        [Fact]
+        public void EnviaXMLSefazRecusaCorpoInvalidoAntesDeEnviar()
+        {
+            XmlDocument vErro = new XmlDocument();
+            string vCorpo = Mensagens.Le("consStatServ").Replace("<cUF>43<", "<cUF>4<");
+            vErro.LoadXml(Assert.Throws<Exception>(() => vFixture.Comunicador.EnviaXMLSefaz(6, vCorpo, "", "SefazVirtual.RS",
+                "http://127.0.0.1:1/", "", vFixture.Subject, false, 4, "S", "", "", "")).Message);
+            Assert.Equal("ValidaSchemaXML", vErro.SelectSingleNode("/InfoMega/Mensagem/InicioErro").InnerText);
+            Assert.Contains("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/nfe:cUF' element",
+                            vErro.SelectSingleNode("/InfoMega/Mensagem/Erro").InnerText);
+
+            // sem schema para ConsCad, a consulta segue para o envio
+            vErro.LoadXml(Assert.Throws<Exception>(() => vFixture.Comunicador.EnviaXMLSefaz(7, Mensagens.Le("ConsCad"), "", "SefazVirtual.RS",
+                "http://127.0.0.1:1/", "", vFixture.Subject, false, 4, "S", "", "", "")).Message);
+            Assert.DoesNotContain("SCHEMA", vErro.SelectSingleNode("/InfoMega/Mensagem/Erro").InnerText);
+        }
+    }
+}
