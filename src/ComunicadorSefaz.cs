@@ -47,7 +47,7 @@ namespace LorneNor
 
         public ComunicadorSefaz()
         {
-
+            InstalaCertificados.InstalaCertificadosConfig();
         }
 
         public static string vXMLAssinado = null;

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+using Xunit;
+
+namespace LorneNor.Tests
+{
+    /// <summary>
+    /// NFS-e pelos plug-ins NFSe_*, EFD-Reinf pela biblioteca nativa e o lote de certificados de
+    /// InstalaCertificados.xml, pelo ComunicadorSefaz como o ERP chama.
+    /// </summary>
+    [Collection("Certificado")]
+    public class PluginsTests
+    {
+        private const string cDSig = "http://www.w3.org/2000/09/xmldsig#";
+        private const string cLoteAbrasf =
+            "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\" municipio=\"Curitiba\"><LoteRps Id=\"lote12\"><NumeroLote>12</NumeroLote>" +
+            "<Cnpj>12345678000195</Cnpj><QuantidadeRps>2</QuantidadeRps><ListaRps>" +
+            "<Rps><InfRps Id=\"rps101\"><IdentificacaoRps><Numero>101</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfRps></Rps>" +
+            "<Rps><InfRps Id=\"rps102\"><IdentificacaoRps><Numero>102</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfRps></Rps>" +
+            "</ListaRps></LoteRps></EnviarLoteRpsEnvio>";
+        private const string cLoteReinf =
+            "<Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/envioLoteEventosAssincrono/v1_00_00\"><envioLoteEventos>" +
+            "<ideContribuinte><tpInsc>1</tpInsc><nrInsc>12345678</nrInsc></ideContribuinte><eventos>" +
+            "<evento Id=\"ID1123456780000002024010112000000001\"><Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/evtInfoContribuinte/v2_01_02\">" +
+            "<evtInfoContri id=\"ID1123456780000002024010112000000001\"><ideEvento><tpAmb>2</tpAmb></ideEvento></evtInfoContri></Reinf></evento>" +
+            "<evento Id=\"ID1123456780000002024010112000000002\"><Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/evtTabProcesso/v2_01_02\">" +
+            "<evtTabProcesso id=\"ID1123456780000002024010112000000002\"><ideEvento><tpAmb>2</tpAmb></ideEvento></evtTabProcesso></Reinf></evento>" +
+            "</eventos></envioLoteEventos></Reinf>";
+
+        private readonly CertificadoFixture vFixture;
+        private readonly X509Certificate2 vCertificado;
+
+        public PluginsTests(CertificadoFixture pFixture)
+        {
+            vFixture = pFixture;
+            vCertificado = new X509Certificate2(pFixture.Pfx, CertificadoFixture.Senha);
+        }
+
+        private string Envia(int pProcesso, string pBody, string pSecretaria, bool pAssina, string pCertificado = null)
+        {
+            return vFixture.Comunicador.EnviaXMLSefaz(pProcesso, pBody, "", pSecretaria, "", "", pCertificado ?? vFixture.Subject, pAssina, 1, "S", "", "", "");
+        }
+
+        private static XmlDocument Carrega(string pXml)
+        {
+            XmlDocument vDocumento = new XmlDocument();
+            vDocumento.PreserveWhitespace = true;
+            vDocumento.LoadXml(pXml);
+            return vDocumento;
+        }
+
+        private static string Texto(XmlDocument pDocumento, string pNome)
+        {
+            return pDocumento.SelectSingleNode("//*[local-name()='" + pNome + "']").InnerText;
+        }
+
+        // confere a assinatura contra o certificado e devolve a URI da sua referência
+        private string Confere(XmlDocument pDocumento, XmlElement pAssinatura)
+        {
+            SignedXml vSignedXml = new SignedXml(pDocumento);
+            vSignedXml.LoadXml(pAssinatura);
+            Assert.True(vSignedXml.CheckSignature(vCertificado, true));
+            return ((Reference)vSignedXml.SignedInfo.References[0]).Uri;
+        }
+
+        [Fact]
+        public void NFSeAbrasfAssinaRpsELoteSemMunicipio()
+        {
+            XmlDocument vResposta = Carrega(Envia(14, cLoteAbrasf, "ABRASF.Curitiba", true));
+            Assert.Equal("EnviarLoteRpsResposta", vResposta.DocumentElement.LocalName);
+            Assert.Equal("12", Texto(vResposta, "NumeroLote"));
+            Assert.Matches("^[0-9]{15}$", Texto(vResposta, "Protocolo"));
+
+            XmlDocument vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            Assert.False(vAssinado.DocumentElement.HasAttribute("municipio"));
+            XmlNodeList vAssinaturas = vAssinado.GetElementsByTagName("Signature", cDSig);
+            Assert.Equal(3, vAssinaturas.Count);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal("Rps", vAssinaturas[i].ParentNode.LocalName);
+                Assert.Equal("#rps10" + (i + 1), Confere(vAssinado, (XmlElement)vAssinaturas[i]));
+            }
+            Assert.Same(vAssinado.DocumentElement, vAssinaturas[2].ParentNode);
+            Assert.Equal("#lote12", Confere(vAssinado, (XmlElement)vAssinaturas[2]));
+
+            // sem assinatura pelo LorneNor, XMLAssinado traz a do plug-in
+            Envia(14, cLoteAbrasf, "ABRASF.Curitiba", false);
+            vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            vAssinaturas = vAssinado.GetElementsByTagName("Signature", cDSig);
+            Assert.Single(vAssinaturas);
+            Assert.Equal("", Confere(vAssinado, (XmlElement)vAssinaturas[0]));
+        }
+
+        [Fact]
+        public void NFSeSaoPauloAssinaOsRpsEOLoteEConsultaPeloDownload()
+        {
+            const string vTextoRps = "31000000A  00000000004220240115TNN000000000010000000000000000000010212345678000195";
+            string vLote = "<PedidoEnvioLoteRPS xmlns=\"http://www.prefeitura.sp.gov.br/nfe\"><Cabecalho Versao=\"1\" xmlns=\"\">" +
+                           "<CPFCNPJRemetente><CNPJ>12345678000195</CNPJ></CPFCNPJRemetente><transacao>true</transacao><dtInicio>2024-01-15</dtInicio>" +
+                           "<dtFim>2024-01-15</dtFim><QtdRPS>1</QtdRPS><ValorTotalServicos>100.00</ValorTotalServicos></Cabecalho>" +
+                           "<RPS xmlns=\"\"><Assinatura>" + vTextoRps + "</Assinatura><ChaveRPS><InscricaoPrestador>31000000</InscricaoPrestador>" +
+                           "<SerieRPS>A</SerieRPS><NumeroRPS>42</NumeroRPS></ChaveRPS></RPS></PedidoEnvioLoteRPS>";
+
+            XmlDocument vResposta = Carrega(Envia(14, vLote, "SAO.SaoPaulo", true));
+            Assert.Equal("RetornoEnvioLoteRPS", vResposta.DocumentElement.LocalName);
+            Assert.Equal("true", Texto(vResposta, "Sucesso"));
+            Assert.Equal("1", Texto(vResposta, "QtdNotasProcessadas"));
+            Assert.Equal("42", Texto(vResposta, "NumeroNFe"));
+
+            XmlDocument vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            byte[] vValor = Convert.FromBase64String(Texto(vAssinado, "Assinatura"));
+            RSA vChave = (RSA)vCertificado.PublicKey.Key;
+            Assert.True(vChave.VerifyData(Encoding.UTF8.GetBytes(vTextoRps), vValor, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            XmlElement vAssinatura = (XmlElement)vAssinado.DocumentElement.LastChild;
+            Assert.Equal("Signature", vAssinatura.LocalName);
+            Assert.Equal("", Confere(vAssinado, vAssinatura));
+
+            string vConsulta = "<PedidoConsultaNFePeriodo xmlns=\"http://www.prefeitura.sp.gov.br/nfe\"><Cabecalho Versao=\"1\" xmlns=\"\">" +
+                               "<CPFCNPJRemetente><CNPJ>12345678000195</CNPJ></CPFCNPJRemetente><Inscricao>31000000</Inscricao>" +
+                               "<dtInicio>2024-01-01</dtInicio><dtFim>2024-01-31</dtFim><NumeroPagina>1</NumeroPagina></Cabecalho></PedidoConsultaNFePeriodo>";
+            vResposta = Carrega(Envia(30, vConsulta, "SAOPAULO.Consulta", true));
+            Assert.Equal("RetornoConsulta", vResposta.DocumentElement.LocalName);
+            Assert.Equal("2024-01-31", Texto(vResposta, "dtFim"));
+            vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            Assert.Equal("", Confere(vAssinado, (XmlElement)vAssinado.DocumentElement.LastChild));
+        }
+
+        [Fact]
+        public void ReinfAssinaValidaEnviaEConsulta()
+        {
+            vFixture.Comunicador.CodTransacao = 35;
+            XmlDocument vResposta = Carrega(Envia(35, cLoteReinf, "Reinf.BR", true));
+            XmlNodeList vEventos = vResposta.GetElementsByTagName("evento");
+            Assert.Equal(2, vEventos.Count);
+            Assert.Equal("ID1123456780000002024010112000000002", ((XmlElement)vEventos[1]).GetAttribute("id"));
+            string vProtocolo = Texto(vResposta, "protocoloEnvio");
+            Assert.StartsWith("1.35.", vProtocolo);
+
+            XmlDocument vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            Assert.Equal(vFixture.Subject, vAssinado.DocumentElement.LastChild.InnerText);
+            Assert.Equal(cDSig, vAssinado.DocumentElement.LastChild.NamespaceURI);
+
+            vResposta = Carrega(Envia(36, "<Reinf><consultaLoteAssincrono><numeroProtocolo>" + vProtocolo +
+                                          "</numeroProtocolo></consultaLoteAssincrono></Reinf>", "Reinf.BR", false));
+            Assert.Equal(vProtocolo, Texto(vResposta, "protocoloEnvio"));
+            Assert.Equal("2", Texto(vResposta, "cdResposta"));
+        }
+
+        [Fact]
+        public void ReinfRecusadoViraExcecao()
+        {
+            Exception vErro = Assert.Throws<Exception>(() => Envia(35, cLoteReinf, "Reinf.BR", false, ""));
+            XmlDocument vMensagem = Carrega(vErro.Message);
+            Assert.Equal("EnviaNFE", Texto(vMensagem, "InicioErro"));
+            Assert.Equal("Houve problemas no processamento da transação." + Environment.NewLine + " certificado não informado.", Texto(vMensagem, "Erro"));
+
+            vErro = Assert.Throws<Exception>(() => Envia(35, "<ReinfLote/>", "Reinf.BR", false));
+            Assert.Contains("Erro na validação do SCHEMA: O elemento raiz ReinfLote não é Reinf.", Texto(Carrega(vErro.Message), "Erro"));
+        }
+
+        [Fact]
+        public void InstalaCertificadosEmLoteAoCriarOComunicador()
+        {
+            string vDir = Path.GetDirectoryName(typeof(ComunicadorSefaz).Assembly.Location);
+            string vEntrada = Path.Combine(vDir, "InstalaCertificados.xml"), vSaida = Path.Combine(vDir, "InstalaCertificados_Resultado.xml");
+            string vPfx = vFixture.CriaPfx("lote", CertificadoFixture.Extensoes);
+            string vInstalado = new X509Certificate2(vPfx, CertificadoFixture.Senha).Subject;
+            string vPfxRemovido = vFixture.CriaPfx("removido", CertificadoFixture.Extensoes);
+            string vRemovido = new X509Certificate2(vPfxRemovido, CertificadoFixture.Senha).Subject;
+            Assert.Equal("Certificado instalado com sucesso!", vFixture.Comunicador.ManipulaCertificado("I", vPfxRemovido, CertificadoFixture.Senha, ""));
+            try
+            {
+                File.WriteAllText(vEntrada, "<Certificados><Certificado><Operacao>I</Operacao><Arquivo_Certificado>" + vPfx + "</Arquivo_Certificado><Senha>" +
+                                  CertificadoFixture.Senha + "</Senha></Certificado><Certificado><Operacao>D</Operacao><Subject>" + vRemovido +
+                                  "</Subject></Certificado></Certificados>");
+                new ComunicadorSefaz();
+
+                Assert.False(File.Exists(vEntrada));
+                XmlNodeList vResultados = Carrega(File.ReadAllText(vSaida)).GetElementsByTagName("Resultado");
+                Assert.Equal(2, vResultados.Count);
+                Assert.Equal("Certificado instalado com sucesso!", vResultados[0].InnerText);
+                Assert.Equal("Certificado removido com sucesso!", vResultados[1].InnerText);
+                Assert.NotNull(X509Utilities.GetCertificateBySubject(vInstalado));
+                Assert.Null(X509Utilities.GetCertificateBySubject(vRemovido));
+            }
+            finally
+            {
+                vFixture.Comunicador.ManipulaCertificado("D", "", "", vInstalado);
+                vFixture.Comunicador.ManipulaCertificado("D", "", "", vRemovido);
+                File.Delete(vEntrada);
+                File.Delete(vSaida);
+            }
+        }
+    }
+}
