@@ -19,9 +19,6 @@ namespace LorneNor.Tests
             string vXml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mensagens", pNome + ".xml"));
             if (pSubject != null)
             {
-                // O AssinaNFE lê estes dois campos, que só o EnviaNFE preenche antes de assinar
-                EnviaNFE.vSecretariaNFSe = EnviaNFE.vSecretariaNFSe ?? "";
-                EnviaNFE.vMunicipioNFSE = EnviaNFE.vMunicipioNFSE ?? "";
                 Assert.Null(AssinaturaNFE.AssinaNFE(pSubject, ref vXml));
             }
             return vXml;

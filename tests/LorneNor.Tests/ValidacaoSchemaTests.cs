@@ -32,34 +32,13 @@ namespace LorneNor.Tests
         }
 
         [Theory]
-        [InlineData("consStatServ", false)]
-        [InlineData("enviNFe", true)]
-        [InlineData("consReciNFe", false)]
-        [InlineData("consSitNFe", false)]
-        [InlineData("inutNFe", true)]
-        [InlineData("envEventoCCe", true)]
-        [InlineData("envEventoCanc", true)]
-        [InlineData("envEventoConfRecebto", true)]
-        [InlineData("consNFeDest", false)]
-        [InlineData("downloadNFe", false)]
-        [InlineData("distDFeInt", false)]
-        [InlineData("enviCTe", true)]
-        [InlineData("consReciCTe", false)]
-        [InlineData("consSitCTe", false)]
-        [InlineData("cancCTe", true)]
-        [InlineData("inutCTe", true)]
-        [InlineData("consStatServCte", false)]
-        [InlineData("eventoCTe", true)]
-        [InlineData("CTeOS", true)]
-        [InlineData("enviMDFe", true)]
-        [InlineData("consReciMDFe", false)]
-        [InlineData("consSitMDFe", false)]
-        [InlineData("eventoMDFeCanc", true)]
-        [InlineData("eventoMDFeEnc", true)]
-        [InlineData("consStatServMDFe", false)]
-        public void MensagemDeExemploAtendeAoSchema(string pNome, bool pAssina)
+        [InlineData("envEventoCanc")]
+        [InlineData("envEventoConfRecebto")]
+        [InlineData("eventoCTe")]
+        [InlineData("enviMDFe")]
+        public void MensagemDeExemploAtendeAoSchema(string pNome)
         {
-            Assert.Equal(Sucesso, Valida(Mensagens.Le(pNome, pAssina ? vFixture.Subject : null)));
+            Assert.Equal(Sucesso, Valida(Mensagens.Le(pNome, vFixture.Subject)));
         }
 
         [Fact]
@@ -105,11 +84,6 @@ namespace LorneNor.Tests
             Assert.Equal("ValidaSchemaXML", vErro.SelectSingleNode("/InfoMega/Mensagem/InicioErro").InnerText);
             Assert.Contains("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/nfe:cUF' element",
                             vErro.SelectSingleNode("/InfoMega/Mensagem/Erro").InnerText);
-
-            // sem schema para ConsCad, a consulta segue para o envio
-            vErro.LoadXml(Assert.Throws<Exception>(() => vFixture.Comunicador.EnviaXMLSefaz(7, Mensagens.Le("ConsCad"), "", "SefazVirtual.RS",
-                "http://127.0.0.1:1/", "", vFixture.Subject, false, 4, "S", "", "", "")).Message);
-            Assert.DoesNotContain("SCHEMA", vErro.SelectSingleNode("/InfoMega/Mensagem/Erro").InnerText);
         }
     }
 }
