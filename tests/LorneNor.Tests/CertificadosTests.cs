@@ -39,6 +39,12 @@ namespace LorneNor.Tests
         }
 
         [Fact]
+        public void ValidaCertificadoAceitaOInstalado()
+        {
+            Assert.Equal("Certificado correto", vFixture.Comunicador.ValidaCertificado(vFixture.Subject));
+        }
+
+        [Fact]
         public void InstalacaoComSenhaErradaFalha()
         {
             string vResultado = vFixture.Comunicador.ManipulaCertificado("I", vFixture.Pfx, "errada", "");
