@@ -1,7 +1,7 @@
 /*
  * Stand-in for the tax offices' (SEFAZ) web services of NF-e 4.00, CT-e 3.00 and MDF-e 3.00,
  * with the national NF-e services (recipient query, download, DF-e distribution).
- * It serves http://127.0.0.1:<port>/ with HttpListener, reads the SOAP 1.2 (or 1.1) envelope,
+ * It serves http://127.0.0.1:<port>/ with HttpListener, reads the SOAP 1.2 envelope,
  * picks the service by the root element of the message and answers, in the result element
  * that the service's WSDL names, the reply element of the real service, built from the request
  * as the "Manual de Orientação do Contribuinte" lays it out. Lots get a receipt number; their
@@ -24,7 +24,6 @@ namespace SefazStub
     public class ServidorSefaz
     {
         private const string VerAplic = "SefazStub_1.00";
-        private const string Soap12 = "http://www.w3.org/2003/05/soap-envelope";
         private const string CodigosUF = "RO11AC12AM13RR14PA15AP16TO17MA21PI22CE23RN24PB25PE26AL27SE28BA29MG31ES32RJ33SP35PR41SC42RS43MS50MT51GO52DF53";
 
         // elemento raiz da mensagem -> elemento de resultado do WSDL
@@ -156,29 +155,21 @@ namespace SefazStub
                     {
                         vResposta.StatusCode = 500;
                         vXml.WriteStartElement("soap", "Fault", vSoapNs);
-                        if (vSoapNs == Soap12)
-                        {
-                            vXml.WriteStartElement("soap", "Code", vSoapNs);
-                            vXml.WriteElementString("soap", "Value", vSoapNs, "soap:Receiver");
-                            vXml.WriteEndElement();
-                            vXml.WriteStartElement("soap", "Reason", vSoapNs);
-                            vXml.WriteStartElement("soap", "Text", vSoapNs);
-                            vXml.WriteAttributeString("xml", "lang", null, "pt-BR");
-                            vXml.WriteString(vFalha);
-                            vXml.WriteEndElement();
-                            vXml.WriteEndElement();
-                        }
-                        else
-                        {
-                            vXml.WriteElementString("faultcode", "soap:Server");
-                            vXml.WriteElementString("faultstring", vFalha);
-                        }
+                        vXml.WriteStartElement("soap", "Code", vSoapNs);
+                        vXml.WriteElementString("soap", "Value", vSoapNs, "soap:Receiver");
+                        vXml.WriteEndElement();
+                        vXml.WriteStartElement("soap", "Reason", vSoapNs);
+                        vXml.WriteStartElement("soap", "Text", vSoapNs);
+                        vXml.WriteAttributeString("xml", "lang", null, "pt-BR");
+                        vXml.WriteString(vFalha);
+                        vXml.WriteEndElement();
+                        vXml.WriteEndElement();
                         vXml.WriteEndElement();
                     }
                     vXml.WriteEndElement();
                     vXml.WriteEndElement();
                 }
-                Escreve(vResposta, (vSoapNs == Soap12 ? "application/soap+xml" : "text/xml") + "; charset=utf-8", vSaida.ToArray());
+                Escreve(vResposta, "application/soap+xml; charset=utf-8", vSaida.ToArray());
             }
         }
 
