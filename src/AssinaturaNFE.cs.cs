@@ -31,10 +31,7 @@ namespace LorneNor
             Certificado = X509Utilities.GetCertificateBySubject(pNomeCertificado);
 
             if (Certificado == null)
-            {
                 vErro = "Selecione o certificado a ser utilizado na assinatura";
-                return;
-            }
 
             // The expiry date string is parsed with the current culture; a certificate past its
             // expiry stops signing here, before any extension checks.
@@ -799,7 +796,7 @@ namespace LorneNor
         }
 
         /// <summary>
-        /// Always returns the success text; the certificate lookup result is not examined.
+        /// Returns the success text; an unknown subject makes the certificate lookup throw.
         /// </summary>
         internal static string ValidaCertificado(string vCertificado)
         {

@@ -11,7 +11,7 @@ namespace LorneNor
     {
         /// <summary>
         /// Devolve o certificado do repositório "My" do usuário atual cujo Subject é exatamente o
-        /// texto informado, ou null quando não há nenhum.
+        /// texto informado; gera exceção quando não há nenhum.
         /// </summary>
         public static X509Certificate2 GetCertificateBySubject(string pSubject)
         {
@@ -22,7 +22,7 @@ namespace LorneNor
                 foreach (X509Certificate2 vCertificado in vStore.Certificates)
                     if (vCertificado.Subject == pSubject)
                         return vCertificado;
-                return null;
+                throw new Exception("O Certificado não foi localizado. Nome do Certificado: " + pSubject);
             }
             finally
             {

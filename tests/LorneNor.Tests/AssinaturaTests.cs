@@ -165,12 +165,12 @@ namespace LorneNor.Tests
         }
 
         [Fact]
-        public void CertificadoNaoInstaladoPedeQueSeSelecioneOutro()
+        public void CertificadoNaoInstaladoFalhaNomeandoOSubject()
         {
             Exception vErro = Assert.Throws<Exception>(() => vFixture.Comunicador.EnviaXMLSefaz(6,
                 "<consStatServ xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><tpAmb>2</tpAmb><cUF>43</cUF><xServ>STATUS</xServ></consStatServ>",
                 "", "SefazVirtual.RS", "http://127.0.0.1:1/", "", "CN=NAO INSTALADO", true, 4, "S", "", "", ""));
-            Assert.Contains("Selecione o certificado a ser utilizado na assinatura", vErro.Message);
+            Assert.Contains("O Certificado não foi localizado. Nome do Certificado: CN=NAO INSTALADO", vErro.Message);
         }
     }
 }

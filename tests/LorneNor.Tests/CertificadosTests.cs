@@ -39,9 +39,11 @@ namespace LorneNor.Tests
         }
 
         [Fact]
-        public void ValidaCertificadoAceitaOInstalado()
+        public void ValidaCertificadoAceitaOInstaladoERecusaODesconhecido()
         {
             Assert.Equal("Certificado correto", vFixture.Comunicador.ValidaCertificado(vFixture.Subject));
+            Exception vErro = Assert.Throws<Exception>(() => vFixture.Comunicador.ValidaCertificado("CN=NINGUEM NESTA MAQUINA"));
+            Assert.Equal("O Certificado não foi localizado. Nome do Certificado: CN=NINGUEM NESTA MAQUINA", vErro.Message);
         }
 
         [Fact]

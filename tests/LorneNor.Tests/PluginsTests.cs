@@ -41,9 +41,9 @@ namespace LorneNor.Tests
             vCertificado = new X509Certificate2(pFixture.Pfx, CertificadoFixture.Senha);
         }
 
-        private string Envia(int pProcesso, string pBody, string pSecretaria, bool pAssina, string pCertificado = null)
+        private string Envia(int pProcesso, string pBody, string pSecretaria, bool pAssina)
         {
-            return vFixture.Comunicador.EnviaXMLSefaz(pProcesso, pBody, "", pSecretaria, "", "", pCertificado ?? vFixture.Subject, pAssina, 1, "S", "", "", "");
+            return vFixture.Comunicador.EnviaXMLSefaz(pProcesso, pBody, "", pSecretaria, "", "", vFixture.Subject, pAssina, 1, "S", "", "", "");
         }
 
         private static XmlDocument Carrega(string pXml)
@@ -154,10 +154,10 @@ namespace LorneNor.Tests
         [Fact]
         public void ReinfRecusadoViraExcecao()
         {
-            Exception vErro = Assert.Throws<Exception>(() => Envia(35, cLoteReinf, "Reinf.BR", false, ""));
+            Exception vErro = Assert.Throws<Exception>(() => Envia(36, "<Reinf><consultaLoteAssincrono/></Reinf>", "Reinf.BR", false));
             XmlDocument vMensagem = Carrega(vErro.Message);
             Assert.Equal("EnviaNFE", Texto(vMensagem, "InicioErro"));
-            Assert.Equal("Houve problemas no processamento da transação." + Environment.NewLine + " certificado não informado.", Texto(vMensagem, "Erro"));
+            Assert.Equal("Houve problemas no processamento da transação." + Environment.NewLine + " numeroProtocolo não informado.", Texto(vMensagem, "Erro"));
 
             vErro = Assert.Throws<Exception>(() => Envia(35, "<ReinfLote/>", "Reinf.BR", false));
             Assert.Contains("Erro na validação do SCHEMA: O elemento raiz ReinfLote não é Reinf.", Texto(Carrega(vErro.Message), "Erro"));
@@ -186,7 +186,7 @@ namespace LorneNor.Tests
                 Assert.Equal("Certificado instalado com sucesso!", vResultados[0].InnerText);
                 Assert.Equal("Certificado removido com sucesso!", vResultados[1].InnerText);
                 Assert.NotNull(X509Utilities.GetCertificateBySubject(vInstalado));
-                Assert.Null(X509Utilities.GetCertificateBySubject(vRemovido));
+                Assert.Throws<Exception>(() => X509Utilities.GetCertificateBySubject(vRemovido));
             }
             finally
             {
