@@ -17,20 +17,6 @@ namespace LorneNor.Tests
     public class PluginsTests
     {
         private const string cDSig = "http://www.w3.org/2000/09/xmldsig#";
-        private const string cLoteAbrasf =
-            "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\" municipio=\"Curitiba\"><LoteRps Id=\"lote12\"><NumeroLote>12</NumeroLote>" +
-            "<Cnpj>12345678000195</Cnpj><QuantidadeRps>2</QuantidadeRps><ListaRps>" +
-            "<Rps><InfRps Id=\"rps101\"><IdentificacaoRps><Numero>101</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfRps></Rps>" +
-            "<Rps><InfRps Id=\"rps102\"><IdentificacaoRps><Numero>102</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps></InfRps></Rps>" +
-            "</ListaRps></LoteRps></EnviarLoteRpsEnvio>";
-        private const string cLoteReinf =
-            "<Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/envioLoteEventosAssincrono/v1_00_00\"><envioLoteEventos>" +
-            "<ideContribuinte><tpInsc>1</tpInsc><nrInsc>12345678</nrInsc></ideContribuinte><eventos>" +
-            "<evento Id=\"ID1123456780000002024010112000000001\"><Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/evtInfoContribuinte/v2_01_02\">" +
-            "<evtInfoContri id=\"ID1123456780000002024010112000000001\"><ideEvento><tpAmb>2</tpAmb></ideEvento></evtInfoContri></Reinf></evento>" +
-            "<evento Id=\"ID1123456780000002024010112000000002\"><Reinf xmlns=\"http://www.reinf.esocial.gov.br/schemas/evtTabProcesso/v2_01_02\">" +
-            "<evtTabProcesso id=\"ID1123456780000002024010112000000002\"><ideEvento><tpAmb>2</tpAmb></ideEvento></evtTabProcesso></Reinf></evento>" +
-            "</eventos></envioLoteEventos></Reinf>";
 
         private readonly CertificadoFixture vFixture;
         private readonly X509Certificate2 vCertificado;
@@ -71,7 +57,7 @@ namespace LorneNor.Tests
         [Fact]
         public void NFSeAbrasfAssinaRpsELoteSemMunicipio()
         {
-            XmlDocument vResposta = Carrega(Envia(14, cLoteAbrasf, "ABRASF.Curitiba", true));
+            XmlDocument vResposta = Carrega(Envia(14, Mensagens.Le("loteRps"), "ABRASF.Curitiba", true));
             Assert.Equal("EnviarLoteRpsResposta", vResposta.DocumentElement.LocalName);
             Assert.Equal("12", Texto(vResposta, "NumeroLote"));
             Assert.Matches("^[0-9]{15}$", Texto(vResposta, "Protocolo"));
@@ -89,7 +75,7 @@ namespace LorneNor.Tests
             Assert.Equal("#lote12", Confere(vAssinado, (XmlElement)vAssinaturas[2]));
 
             // sem assinatura pelo LorneNor, XMLAssinado traz a do plug-in
-            Envia(14, cLoteAbrasf, "ABRASF.Curitiba", false);
+            Envia(14, Mensagens.Le("loteRps"), "ABRASF.Curitiba", false);
             vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
             vAssinaturas = vAssinado.GetElementsByTagName("Signature", cDSig);
             Assert.Single(vAssinaturas);
@@ -134,7 +120,7 @@ namespace LorneNor.Tests
         public void ReinfAssinaValidaEnviaEConsulta()
         {
             vFixture.Comunicador.CodTransacao = 35;
-            XmlDocument vResposta = Carrega(Envia(35, cLoteReinf, "Reinf.BR", true));
+            XmlDocument vResposta = Carrega(Envia(35, Mensagens.Le("reinf"), "Reinf.BR", true));
             XmlNodeList vEventos = vResposta.GetElementsByTagName("evento");
             Assert.Equal(2, vEventos.Count);
             Assert.Equal("ID1123456780000002024010112000000002", ((XmlElement)vEventos[1]).GetAttribute("id"));
