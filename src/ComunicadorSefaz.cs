@@ -198,8 +198,8 @@ namespace LorneNor
             if (vProblemaTLS == false)
             {
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-                vProblemaTLS = false;
             }
+            vProblemaTLS = false;
             vClient.ClientCertificates.Add(vCertificado);
 
             try
@@ -213,7 +213,7 @@ namespace LorneNor
                 String vErro = ex.Message;
                 if (vErro.Contains("SSL/TLS") && System.Net.ServicePointManager.SecurityProtocol == System.Net.SecurityProtocolType.Tls12)
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
                     vProblemaTLS = true;
                     return ValidaSEFAZ(pCertificado, pHostWebService, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                 }

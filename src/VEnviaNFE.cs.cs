@@ -687,13 +687,11 @@ namespace LorneNor
 
                 X509 = X509Utilities.GetCertificateBySubject(pCertificado);
 
-                // esta forçando a utilizar o TLS pois o Sefaz estava com problema em sua implementação e usava o TLS
-                // porem devido a atualização do framework 4.5 passou a utilizar o SSL3 - esta correção deverá ser inserida
-                // em todas as aplicações referente a atualização do framework, pois caso contrário os web service deixarão
-                // de funcionar.
+                // os protocolos ficam a cargo do sistema operacional, sem forçar o SSL3; os envios de NF-e a partir
+                // da versão 3, CT-e e MDF-e forçam o TLS 1.2 em SetaProtocoloTLS12.
                 ServicePointManager.ServerCertificateValidationCallback = null;
 
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.SystemDefault;
 
                 switch (vProcesso)
                 {
@@ -1611,8 +1609,8 @@ namespace LorneNor
 
                     if (vException.Contains("SSL/TLS") && ServicePointManager.SecurityProtocol == SecurityProtocolType.Tls12)
                     {
-                        // devido ao TLS foi necessario criar esta verificação para que a comunicação que estava em TLS funcione em SSL3 | TLS pois esta pasando do TLS                        
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                        // devido ao TLS foi necessario criar esta verificação para que a comunicação que falhou em TLS 1.2 tente de novo com os protocolos do sistema operacional
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                         vProblemaTLS = true;
                         ExecutaNFE(pProcesso, pXMLBody, pXMLHeader, pSecretaria, pURLSecretaria, pDirSchema, pCertificado, pAssinaXML, pVersaoServico, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -61,6 +62,7 @@ namespace LorneNor.Tests
             Assert.Equal("EnviarLoteRpsResposta", vResposta.DocumentElement.LocalName);
             Assert.Equal("12", Texto(vResposta, "NumeroLote"));
             Assert.Matches("^[0-9]{15}$", Texto(vResposta, "Protocolo"));
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
 
             XmlDocument vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
             Assert.False(vAssinado.DocumentElement.HasAttribute("municipio"));
