@@ -1293,7 +1293,7 @@ namespace LorneNor
                                 }
                             }
 
-                            if (pSecretaria == "Sefaz.SP")
+                            else if (pSecretaria == "Sefaz.SP")
                             {
                                 if (pVersaoServico == 3)
                                 {
