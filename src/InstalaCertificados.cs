@@ -64,8 +64,8 @@ namespace LorneNor
                 if (fileDialog.ShowDialog() == DialogResult.OK)
                 {
                     lArquivoCertificado = fileDialog.FileName.ToString();
-                    fileDialog.Dispose();
                 }
+                fileDialog.Dispose();
             }           
 
             string lSenhaCertificado = pSenha;
@@ -74,7 +74,7 @@ namespace LorneNor
                 FormSenhaCertificado lFormSenhaCertificado = new FormSenhaCertificado();
                 if (lFormSenhaCertificado.ShowDialog() == DialogResult.OK)
                     lSenhaCertificado = lFormSenhaCertificado.vSenhaCertificado;
-                lFormSenhaCertificado.Close();
+                lFormSenhaCertificado.Dispose();
             }
 
             CRYPTUI_WIZ_IMPORT_SRC_INFO ImportSrc = new CRYPTUI_WIZ_IMPORT_SRC_INFO();
@@ -166,24 +166,24 @@ namespace LorneNor
                 lXMLInstalaCert.Load(lDirDll + @"\InstalaCertificados.xml");
 
                 String lArquivo, lSenha, lSubject, lOperacao;
-                lArquivo = ""; lSenha = ""; lSubject = ""; lOperacao = "";
 
                 XmlNodeList lListaCertificados = lXMLInstalaCert.GetElementsByTagName("Certificado");
                 for (int ix = 0; ix < lListaCertificados.Count; ix++)
                 {
+                    lArquivo = ""; lSenha = ""; lSubject = ""; lOperacao = "";
                     foreach (XmlNode lElementChilds in lListaCertificados[ix])
                     {
                         if (lElementChilds.Name == "Arquivo_Certificado")
-                            lArquivo = lElementChilds.InnerXml;
+                            lArquivo = lElementChilds.InnerText;
 
                         if (lElementChilds.Name == "Senha")
-                            lSenha = lElementChilds.InnerXml;
+                            lSenha = lElementChilds.InnerText;
 
                         if (lElementChilds.Name == "Operacao")
-                            lOperacao = lElementChilds.InnerXml;
+                            lOperacao = lElementChilds.InnerText;
 
                         if (lElementChilds.Name == "Subject")
-                            lSubject = lElementChilds.InnerXml;                       
+                            lSubject = lElementChilds.InnerText;                       
                     }
 
                     XmlNode lResultado = lXMLInstalaCert.CreateNode(XmlNodeType.Element, "Resultado", null);
@@ -205,7 +205,7 @@ namespace LorneNor
                             }
                             catch (Exception ex)
                             {
-                                lResultado.InnerXml = ex.Message;
+                                lResultado.InnerText = ex.Message;
                                 lListaCertificados[ix].PrependChild(lResultado);
                             }
                         }
@@ -220,7 +220,7 @@ namespace LorneNor
                         }
                         catch (Exception ex)
                         {
-                            lResultado.InnerXml = ex.Message;
+                            lResultado.InnerText = ex.Message;
                             lListaCertificados[ix].PrependChild(lResultado);
                         }
                     }

@@ -156,23 +156,28 @@ namespace LorneNor.Tests
         {
             string vDir = Path.GetDirectoryName(typeof(ComunicadorSefaz).Assembly.Location);
             string vEntrada = Path.Combine(vDir, "InstalaCertificados.xml"), vSaida = Path.Combine(vDir, "InstalaCertificados_Resultado.xml");
-            string vPfx = vFixture.CriaPfx("lote", CertificadoFixture.Extensoes);
-            string vInstalado = new X509Certificate2(vPfx, CertificadoFixture.Senha).Subject;
+            string vPfx = Path.Combine(vFixture.Pasta, "lote-e.pfx");
+            X509Certificate2 vLote = new X509Certificate2(vFixture.CriaPfx("lote", CertificadoFixture.Extensoes), CertificadoFixture.Senha, X509KeyStorageFlags.Exportable);
+            File.WriteAllBytes(vPfx, vLote.Export(X509ContentType.Pkcs12, "senha&123"));
+            string vInstalado = vLote.Subject;
             string vPfxRemovido = vFixture.CriaPfx("removido", CertificadoFixture.Extensoes);
             string vRemovido = new X509Certificate2(vPfxRemovido, CertificadoFixture.Senha).Subject;
             Assert.Equal("Certificado instalado com sucesso!", vFixture.Comunicador.ManipulaCertificado("I", vPfxRemovido, CertificadoFixture.Senha, ""));
             try
             {
-                File.WriteAllText(vEntrada, "<Certificados><Certificado><Operacao>I</Operacao><Arquivo_Certificado>" + vPfx + "</Arquivo_Certificado><Senha>" +
-                                  CertificadoFixture.Senha + "</Senha></Certificado><Certificado><Operacao>D</Operacao><Subject>" + vRemovido +
-                                  "</Subject></Certificado></Certificados>");
+                // a terceira entrada não tem senha: não herda a da primeira e fica sem Resultado
+                File.WriteAllText(vEntrada, "<Certificados><Certificado><Operacao>I</Operacao><Arquivo_Certificado>" + vPfx + "</Arquivo_Certificado>" +
+                                  "<Senha>senha&amp;123</Senha></Certificado><Certificado><Operacao>D</Operacao><Subject>" + vRemovido + "</Subject></Certificado>" +
+                                  "<Certificado><Operacao>I</Operacao><Arquivo_Certificado>" + vPfx + "</Arquivo_Certificado></Certificado>" +
+                                  "<Certificado><Operacao>D</Operacao><Subject>CN=A &amp; B</Subject></Certificado></Certificados>");
                 new ComunicadorSefaz();
 
                 Assert.False(File.Exists(vEntrada));
-                XmlNodeList vResultados = Carrega(File.ReadAllText(vSaida)).GetElementsByTagName("Resultado");
-                Assert.Equal(2, vResultados.Count);
-                Assert.Equal("Certificado instalado com sucesso!", vResultados[0].InnerText);
-                Assert.Equal("Certificado removido com sucesso!", vResultados[1].InnerText);
+                XmlNodeList vEntradas = Carrega(File.ReadAllText(vSaida)).GetElementsByTagName("Certificado");
+                Assert.Equal("Certificado instalado com sucesso!", vEntradas[0]["Resultado"].InnerText);
+                Assert.Equal("Certificado removido com sucesso!", vEntradas[1]["Resultado"].InnerText);
+                Assert.Null(vEntradas[2]["Resultado"]);
+                Assert.EndsWith("Nome do Certificado: CN=A & B", vEntradas[3]["Resultado"].InnerText);
                 Assert.NotNull(X509Utilities.GetCertificateBySubject(vInstalado));
                 Assert.Throws<Exception>(() => X509Utilities.GetCertificateBySubject(vRemovido));
             }
