@@ -32,6 +32,8 @@ namespace LorneNor
             #region Arquivo para tratamento Trace
             if (!File.Exists(vDirDLL + @"\LorneNorTrace.xml"))
             {
+                // Starts over, as Load does, so a document left in memory gets no second root.
+                XMLTrace.RemoveAll();
                 XmlDeclaration xmldecl;
                 xmldecl = XMLTrace.CreateXmlDeclaration("1.0", "ISO-8859-1", null);
 

@@ -148,8 +148,14 @@ namespace LorneNor.Tests
             string vTrace = Path.Combine(Path.GetDirectoryName(typeof(ComunicadorSefaz).Assembly.Location), "LorneNorTrace.xml");
             vFixture.Comunicador.CodTransacao = new Random().Next(100000, 999999);
             vFixture.Comunicador.MonitoraExecucao = true;
+            XmlDocument vXml = new XmlDocument();
             try
             {
+                Envia(6, Mensagens.Le("consStatServ"), false);
+                vXml.Load(vTrace);
+                // apagado o arquivo, a transação seguinte começa outro
+                File.Delete(vTrace);
+                vFixture.Comunicador.CodTransacao++;
                 Envia(6, Mensagens.Le("consStatServ"), false);
             }
             finally
@@ -157,12 +163,12 @@ namespace LorneNor.Tests
                 vFixture.Comunicador.MonitoraExecucao = false;
             }
 
-            XmlDocument vXml = new XmlDocument();
-            vXml.Load(vTrace);
-            XmlNode vTransacao = vXml.SelectSingleNode("/InfoTrace/Transacao[@Codigo='" + vFixture.Comunicador.CodTransacao + "']");
+            XmlNode vTransacao = vXml.SelectSingleNode("/InfoTrace/Transacao[@Codigo='" + (vFixture.Comunicador.CodTransacao - 1) + "']");
             Assert.NotNull(vTransacao);
             Assert.Equal(new[] { "ValidaSchemaXML", "EnviaNFE", "EnviaXMLSefaz" }, Textos(vTransacao, "Rotina"));
             Assert.Contains("retConsStatServ", vTransacao.LastChild["Resultado"].InnerText);
+            vXml.Load(vTrace);
+            Assert.Equal(new[] { vFixture.Comunicador.CodTransacao.ToString() }, vXml.SelectNodes("/InfoTrace/Transacao/@Codigo").Cast<XmlNode>().Select(n => n.Value));
         }
 
         [Fact]
