@@ -28,12 +28,14 @@ namespace LorneNor
             {
                 var xFind = @"element name=""" + pFieldName + @"""";
                 int xPos = x.IndexOf(xFind) + xFind.Length;
-                // If no documentation tag follows, IndexOf gives -1 and +18 lands near the start
-                // of the file. A text search then yields unrelated text or throws, and any throw
-                // ends up as the validation exception message.
-                xPos = x.IndexOf("<xs:documentation>", xPos) + 18;
-                int xLength = x.IndexOf("</xs:documentation>", xPos) - xPos;
-                xReturn = x.Substring(xPos, xLength);
+                // If no documentation tag follows, there is no text to add.
+                xPos = x.IndexOf("<xs:documentation>", xPos);
+                if (xPos > -1)
+                {
+                    xPos += 18;
+                    int xLength = x.IndexOf("</xs:documentation>", xPos) - xPos;
+                    xReturn = x.Substring(xPos, xLength);
+                }
             }
 
             return !string.IsNullOrEmpty(xReturn) ? " ** Informações da Tag: " + xReturn : "";
@@ -52,7 +54,7 @@ namespace LorneNor
                 int xPos = vXMLString.IndexOf("<" + pFieldName);
                 // A self-closing tag such as <x/> has its first ">" at the same place as "/>" plus
                 // one, so the test fails and no value is read.
-                if (vXMLString.IndexOf(">", xPos) < vXMLString.IndexOf("/>", xPos))
+                if (vXMLString.IndexOf(">", xPos) != vXMLString.IndexOf("/>", xPos) + 1)
                 {
                     xPos = vXMLString.IndexOf(">", xPos) + 1;
                     // The value runs up to the next "</". For a tag with child elements, this
@@ -1496,10 +1498,9 @@ namespace LorneNor
 
                 if (pNomeDocElement == "enviCTe")
                 {
-                    // The modal check runs only when a plain <infModal> tag is present. If
-                    // infModal carries attributes, this text search does not match, so the mode
-                    // blocks are skipped.
-                    if (pXmldoc.InnerXml.ToString().Contains("<infModal>"))
+                    // The modal check runs only when an infModal tag is present; its first
+                    // attribute, versaoModal, gives the version of the mode schemas.
+                    if (pXmldoc.InnerXml.ToString().Contains("<infModal "))
                     {
                         if (!(ValidaSCHEMATAGAnyCTe(ref pXmldoc, "rodo", "CTeModalRodoviario", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value) &&
                               ValidaSCHEMATAGAnyCTe(ref pXmldoc, "aereo", "CTeModalAereo", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value) &&
@@ -1518,7 +1519,7 @@ namespace LorneNor
                 }
                 else if (pNomeDocElement == "CTeOS")
                 {
-                    if (pXmldoc.InnerXml.ToString().Contains("<infModal>"))
+                    if (pXmldoc.InnerXml.ToString().Contains("<infModal "))
                     {
                         // CTeOS has only the road mode schema, so only rodoOS is checked here.
                         if (!(ValidaSCHEMATAGAnyCTe(ref pXmldoc, "rodoOS", "cteModalRodoviarioOS", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value)))

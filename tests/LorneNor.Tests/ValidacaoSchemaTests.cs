@@ -44,7 +44,6 @@ namespace LorneNor.Tests
         [Fact]
         public void ErroTrazADocumentacaoDaTagEOValorInformado()
         {
-            // o valor só é lido quando há um "/>" depois da tag: aqui, os da assinatura
             string vErro = Erro(Mensagens.Le("envEventoCanc", vFixture.Subject).Replace("<nProt>143240000000002<", "<nProt>14324<"));
             Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/nfe:nProt' element", vErro);
             Assert.Contains(" ** Informações da Tag: Número do Protocolo de Status da NF-e", vErro);
@@ -62,6 +61,9 @@ namespace LorneNor.Tests
             vErro = Erro(Mensagens.Le("enviMDFe", vFixture.Subject).Replace("<placa>ABC1D23<", "<placa>ABC-1234<"));
             Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/mdfe:placa' element", vErro);
             Assert.Contains(" ** Informações da Tag: Placa do veículo", vErro);
+
+            vErro = Erro(Mensagens.Le("enviCTe", vFixture.Subject).Replace("<RNTRC>12345678<", "<RNTRC>1234<"));
+            Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/cte:RNTRC' element", vErro);
         }
 
         [Fact]
