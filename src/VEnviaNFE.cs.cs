@@ -685,7 +685,7 @@ namespace LorneNor
 
                 // executa o envio da NFe
 
-                X509 = X509Utilities.GetCertificateBySubject(pCertificado);
+                X509 = X509Utilities.GetCertificateBySubject(vCertificado);
 
                 // os protocolos ficam a cargo do sistema operacional, sem forçar o SSL3; os envios de NF-e a partir
                 // da versão 3, CT-e e MDF-e forçam o TLS 1.2 em SetaProtocoloTLS12.
@@ -1526,7 +1526,7 @@ namespace LorneNor
 
                     case 35:
 
-                        vRespostaWS = Processar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, pCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                        vRespostaWS = Processar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
 
                         if (vRespostaWS.Contains("Erro:"))
                         {
@@ -1537,7 +1537,7 @@ namespace LorneNor
 
                     case 36:
 
-                        vRespostaWS = Consultar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, pCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                        vRespostaWS = Consultar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
 
                         if (vRespostaWS.Contains("Erro:"))
                         {

@@ -37,9 +37,9 @@ namespace LorneNor.Tests
 
         /// <summary>
         /// Gera &lt;pasta&gt;/&lt;nome&gt;.pfx, com a senha de teste, um Subject único, as extensões dadas
-        /// e a validade de pInicio a pFim (por omissão, de ontem a um ano).
+        /// e a validade de pInicio a pFim (por omissão, de ontem a um ano), da empresa pEmpresa.
         /// </summary>
-        public string CriaPfx(string pNome, string pExtensoes, DateTime? pInicio = null, DateTime? pFim = null)
+        public string CriaPfx(string pNome, string pExtensoes, DateTime? pInicio = null, DateTime? pFim = null, string pEmpresa = "Empresa Teste")
         {
             string vBase = Path.Combine(Pasta, pNome);
             File.WriteAllText(vBase + ".cnf", "[ca]\ndefault_ca=ac\n[ac]\ndatabase=" + vBase + ".idx\nnew_certs_dir=" + Pasta +
@@ -52,7 +52,7 @@ namespace LorneNor.Tests
             {
                 File.WriteAllText(vBase + ".idx", "");
                 Openssl("req -new -newkey rsa:2048 -nodes -keyout " + vBase + ".key -out " + vBase + ".csr -config " + vBase + ".cnf" +
-                        " -subj \"/C=BR/O=Empresa Teste/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"");
+                        " -subj \"/C=BR/O=" + pEmpresa + "/CN=" + pNome.ToUpper() + " " + Path.GetFileName(Pasta) + ":12345678000195\"");
                 Openssl("ca -batch -selfsign -notext -config " + vBase + ".cnf -keyfile " + vBase + ".key -in " + vBase + ".csr -out " + vBase + ".pem" +
                         " -startdate " + (pInicio ?? DateTime.UtcNow.AddDays(-1)).ToString("yyyyMMddHHmmss") + "Z" +
                         " -enddate " + (pFim ?? DateTime.UtcNow.AddDays(365)).ToString("yyyyMMddHHmmss") + "Z -extensions v3");

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using SefazStub;
 using Xunit;
@@ -53,10 +54,10 @@ namespace LorneNor.Tests
             vUrl = pSefaz.Url;
         }
 
-        private XmlDocument Envia(int pProcesso, string pMensagem, bool pAssina, string pSecretaria = "SefazVirtual.RS", int pVersao = 4, string pCabecalho = "")
+        private XmlDocument Envia(int pProcesso, string pMensagem, bool pAssina, string pSecretaria = "SefazVirtual.RS", int pVersao = 4, string pCabecalho = "", string pCertificado = null)
         {
             XmlDocument vResposta = new XmlDocument();
-            vResposta.LoadXml(vFixture.Comunicador.EnviaXMLSefaz(pProcesso, pMensagem, pCabecalho, pSecretaria, vUrl, "", vFixture.Subject, pAssina, pVersao, "S", "", "", ""));
+            vResposta.LoadXml(vFixture.Comunicador.EnviaXMLSefaz(pProcesso, pMensagem, pCabecalho, pSecretaria, vUrl, "", pCertificado ?? vFixture.Subject, pAssina, pVersao, "S", "", "", ""));
             return vResposta;
         }
 
@@ -112,6 +113,19 @@ namespace LorneNor.Tests
 
             XmlDocument vInutilizacao = Envia(5, Mensagens.Le("inutNFe"), true);
             Assert.Equal(new[] { "102", "10", "10" }, new[] { Texto(vInutilizacao, "cStat"), Texto(vInutilizacao, "nNFIni"), Texto(vInutilizacao, "nNFFin") });
+
+            // o Subject com "&amp;", como o PublicaCertificados o escreve, assina e envia
+            string vPfx = vFixture.CriaPfx("cia", CertificadoFixture.Extensoes, pEmpresa: "Silva & Filhos");
+            string vSubject = new X509Certificate2(vPfx, CertificadoFixture.Senha).Subject;
+            Assert.Equal("Certificado instalado com sucesso!", vFixture.Comunicador.ManipulaCertificado("I", vPfx, CertificadoFixture.Senha, ""));
+            try
+            {
+                Assert.Equal("102", Texto(Envia(5, Mensagens.Le("inutNFe"), true, pCertificado: vSubject.Replace("&", "&amp;")), "cStat"));
+            }
+            finally
+            {
+                vFixture.Comunicador.ManipulaCertificado("D", "", "", vSubject);
+            }
 
             // ConsCad não tem schema: segue sem validação
             XmlDocument vCadastro = Envia(7, Mensagens.Le("ConsCad"), false);
