@@ -438,11 +438,12 @@ namespace LorneNor
                         {
                             XmlDocument _doc = new XmlDocument();
                             _doc.PreserveWhitespace = true;
-                            _doc.LoadXml(PedidoItem.ParentNode.OuterXml);
                             XmlNodeList _signilist = ((XmlElement)PedidoItem.ParentNode).GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#");
                             // RemoveChild is called on Pedido, so the Signature found under its
                             // parent must be a direct child of Pedido.
                             if (_signilist.Count > 0) PedidoItem.RemoveChild(_signilist[0]);
+                            // The copy is taken without the old signature, which the new one must not cover.
+                            _doc.LoadXml(PedidoItem.ParentNode.OuterXml);
 
                             string vreferenciaURI = "";
                             long limit = PedidoItem.Attributes.Count - 1;

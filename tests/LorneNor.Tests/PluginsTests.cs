@@ -82,6 +82,15 @@ namespace LorneNor.Tests
             vAssinaturas = vAssinado.GetElementsByTagName("Signature", cDSig);
             Assert.Single(vAssinaturas);
             Assert.Equal("", Confere(vAssinado, (XmlElement)vAssinaturas[0]));
+
+            // o cancelamento reenviado já assinado leva uma assinatura nova, que confere
+            Envia(16, "<CancelarNfseEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Pedido><InfPedidoCancelamento Id=\"canc7\"><IdentificacaoNfse>" +
+                      "<Numero>7</Numero></IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido></CancelarNfseEnvio>", "ABRASF.Curitiba", true);
+            Assert.Equal("CancelarNfseResposta", Carrega(Envia(16, vFixture.Comunicador.XMLAssinado, "ABRASF.Curitiba", true)).DocumentElement.LocalName);
+            vAssinado = Carrega(vFixture.Comunicador.XMLAssinado);
+            vAssinaturas = vAssinado.GetElementsByTagName("Signature", cDSig);
+            Assert.Equal("Pedido", vAssinaturas[0].ParentNode.LocalName);
+            Assert.Equal("", Confere(vAssinado, (XmlElement)vAssinaturas[0]));
         }
 
         [Fact]
