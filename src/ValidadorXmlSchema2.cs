@@ -20,6 +20,8 @@ namespace LorneNor
             XmlReaderSettings vSettings = new XmlReaderSettings();
             vSettings.ValidationType = ValidationType.Schema;
             vSettings.Schemas = pSchemaSet;
+            // Como no XmlValidatingReader, os avisos (elemento sem schema) também chegam ao validacaoMsg.
+            vSettings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
             vSettings.ValidationEventHandler += validacaoMsg;
             try
             {

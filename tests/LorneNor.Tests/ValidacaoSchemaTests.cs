@@ -74,6 +74,8 @@ namespace LorneNor.Tests
                          Erro(Mensagens.Le("consStatServ").Replace("versao=\"4.00\"", "versao=\"3.10\"")));
             Assert.Equal("Erro na validação do SCHEMA: Não foi possível identificar a versão da mensagem\n\n",
                          Erro(Mensagens.Le("consSitMDFe").Replace(" versao=\"3.00\"", "")));
+            // sem o namespace do CT-e, nenhum elemento tem schema: é recusada, não dada por válida
+            Assert.StartsWith("Erro na validação do SCHEMA: ", Erro(Mensagens.Le("consStatServCte").Replace(" xmlns=\"http://www.portalfiscal.inf.br/cte\"", "")));
         }
 
         [Fact]
