@@ -64,6 +64,18 @@ namespace LorneNor.Tests
 
             vErro = Erro(Mensagens.Le("enviCTe", vFixture.Subject).Replace("<RNTRC>12345678<", "<RNTRC>1234<"));
             Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/cte:RNTRC' element", vErro);
+
+            // carta de correção do CT-e e inclusão de condutor do MDF-e, pelos schemas dos seus detalhes
+            string vCCe = Mensagens.Le("eventoCTe", vFixture.Subject).Replace("<tpEvento>110111<", "<tpEvento>110110<")
+                .Replace("<evCancCTe><descEvento>Cancelamento</descEvento><nProt>143240000000003</nProt><xJust>Cancelamento por erro de digitacao</xJust></evCancCTe>",
+                         "<evCCeCTe><descEvento>Carta de Correcao</descEvento><infCorrecao><grupoAlterado>ide</grupoAlterado><campoAlterado>natOp</campoAlterado>" +
+                         "<valorAlterado>PRESTACAO DE SERVICO</valorAlterado></infCorrecao><xCondUso>Conforme o Art. 58-B do CONVENIO/SINIEF 06/89</xCondUso></evCCeCTe>");
+            Assert.Equal(Sucesso, Valida(vCCe));
+            string vCondutor = Mensagens.Le("eventoMDFeEnc", vFixture.Subject).Replace("<tpEvento>110112<", "<tpEvento>110114<")
+                .Replace("<evEncMDFe><descEvento>Encerramento</descEvento><nProt>943240000000001</nProt><dtEnc>2024-01-16</dtEnc><cUF>42</cUF><cMun>4205407</cMun></evEncMDFe>",
+                         "<evIncCondutorMDFe><descEvento>Inclusao Condutor</descEvento><condutor><xNome>MARIA SOUZA</xNome><CPF>98765432100</CPF></condutor></evIncCondutorMDFe>");
+            Assert.Equal(Sucesso, Valida(vCondutor));
+            Assert.StartsWith("Erro na validação do SCHEMA: The 'http://www.portalfiscal.inf.br/mdfe:CPF' element", Erro(vCondutor.Replace("<CPF>98765432100<", "<CPF>987<")));
         }
 
         [Fact]
