@@ -727,12 +727,12 @@ namespace LorneNor
                     XmlElement fim = doc.CreateElement("NotAfter");
                     XmlElement emissor = doc.CreateElement("Issuer");
 
-                    serial.InnerText = cert.SerialNumber.ToString();
-                    amigavel.InnerText = NomeAmigavel(cert.Subject.ToString());
-                    subject.InnerText = cert.Subject.ToString();
+                    serial.InnerText = cert.SerialNumber;
+                    amigavel.InnerText = NomeAmigavel(cert.Subject);
+                    subject.InnerText = cert.Subject;
                     inicio.InnerText = ConverteDataJuliana(cert.NotBefore);
                     fim.InnerText = ConverteDataJuliana(cert.NotAfter);
-                    emissor.InnerText = cert.Issuer.ToString();
+                    emissor.InnerText = cert.Issuer;
 
                     nvaCertificado.AppendChild(serial);
                     nvaCertificado.AppendChild(amigavel);
@@ -828,7 +828,7 @@ namespace LorneNor
             foreach (XmlElement vElementos in pDocumento.GetElementsByTagName(pTagName))
             {
                 string vsignatureValue = string.Empty;
-                vDataAssinada = vElementos.InnerText.ToString();
+                vDataAssinada = vElementos.InnerText;
                 byte[] vByteArray = System.Text.Encoding.Default.GetBytes(vDataAssinada);
                 SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
                 byte[] arrPrivateKey = pRSAKey.SignHash(sha1.ComputeHash(vByteArray), System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA1"));

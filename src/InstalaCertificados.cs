@@ -63,7 +63,7 @@ namespace LorneNor
                 System.Windows.Forms.OpenFileDialog fileDialog = new OpenFileDialog();
                 if (fileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    lArquivoCertificado = fileDialog.FileName.ToString();
+                    lArquivoCertificado = fileDialog.FileName;
                 }
                 fileDialog.Dispose();
             }           

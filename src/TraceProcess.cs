@@ -90,7 +90,7 @@ namespace LorneNor
                 Resultado.InnerText = pResult;
                 Inicio.InnerText = pInicio.ToString();
                 Termino.InnerText = pTermino.ToString();
-                Status.InnerText = pStatus.ToString();
+                Status.InnerText = pStatus;
 
                 Processo.AppendChild(Rotina);
                 Processo.AppendChild(ParamEntrada);

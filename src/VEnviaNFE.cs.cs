@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Security;
 using System.Xml;
 using DiversosCS;
-using LorneNor;
 using System.Runtime.InteropServices;
 
 namespace LorneNor
@@ -59,19 +58,17 @@ namespace LorneNor
             else
             {
                 vProxy = new WebProxy();
-                var _with2 = vProxy;
-                _with2.Address = new Uri(pEnderecoProxy);
-                _with2.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
+                vProxy.Address = new Uri(pEnderecoProxy);
+                vProxy.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
             }
 
             object vParametro = Activator.CreateInstance(pReflection);
 
             pReflection.GetProperty("Url").SetValue(vParametro, pUrl, null);
             pReflection.GetProperty("Proxy").SetValue(vParametro, vProxy, null);
-            pReflection.GetMethod("ClientCertificates.Add");
             pReflection.GetProperty("Timeout").SetValue(vParametro, 60000, null);
-            X509CertificateCollection _with3 = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
-            _with3.Add(pCertificado);
+            X509CertificateCollection vCertificados = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
+            vCertificados.Add(pCertificado);
 
             if (vVersaoServico >= 3)
             {
@@ -118,18 +115,18 @@ namespace LorneNor
                     {
                         if (pSecretaria == "SefazVirtual.BR" || pSecretaria == "Sefaz.SVCAN")
                         {
-                            XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF").Invoke(vParametro, new object[] { vRecuperaXML.InnerXml.ToString() });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF").Invoke(vParametro, new object[] { vRecuperaXML.InnerXml });
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else if (pReflection.GetMethod("nfeStatusServicoNF") != null)
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServico4").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else if (pSecretaria == "Sefaz.BA")
@@ -137,12 +134,12 @@ namespace LorneNor
                         if (vVersaoServico == 3)
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else if (pSecretaria == "Sefaz.PR")
@@ -150,18 +147,18 @@ namespace LorneNor
                         if (vVersaoServico == 3)
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeStatusServicoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     break;
                 case (int)TpcnEnvio.pnfeConsultaCadastro:
@@ -169,17 +166,17 @@ namespace LorneNor
                     if (vVersaoServico == 4)
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("consultaCadastro").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     else if (pSecretaria == "Sefaz.GO")
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("cadConsultaCadastro2").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     else
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("consultaCadastro2").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     break;
                 case (int)TpcnEnvio.pnfeRecepcaoEvento:
@@ -188,30 +185,30 @@ namespace LorneNor
                     if (vVersaoServico == 4 && (pSecretaria == "Sefaz.PR" || pSecretaria == "Sefaz.AN" || pSecretaria == "Sefaz.BA" || pSecretaria == "SefazVirtual.BR" || pSecretaria == "Sefaz.SVCAN"))
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRecepcaoEventoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     else
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRecepcaoEvento").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     break;
 
                 case (int)TpcnEnvio.pnfeConsultaNfeDest:
                     XmlNode vNode1 = (XmlNode)pReflection.GetMethod("nfeConsultaNFDest").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode1.OuterXml.ToString();
+                    vRespostaWS = vNode1.OuterXml;
                     break;
 
                 case (int)TpcnEnvio.pnfeDownloadNF:
                     XmlNode vNode2 = (XmlNode)pReflection.GetMethod("nfeDownloadNF").Invoke(vParametro, new object[] { vRecuperaXML });
 
-                    vRespostaWS = vNode2.OuterXml.ToString();
+                    vRespostaWS = vNode2.OuterXml;
                     break;
 
                 case (int)TpcnEnvio.pnfeDistDFeInteresse:
                     XmlNode vNode3 = (XmlNode)pReflection.GetMethod("nfeDistDFeInteresse").Invoke(vParametro, new object[] { vRecuperaXML });
 
-                    vRespostaWS = vNode3.OuterXml.ToString();
+                    vRespostaWS = vNode3.OuterXml;
                     break;
 
                 case (int)TpcnEnvio.pnfeRecepcaoLoteNf:
@@ -221,18 +218,18 @@ namespace LorneNor
                         if (pReflection.GetMethod("nfeAutorizacaoLote") != null)
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeAutorizacaoLote").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("NFeAutorizacao4Lote").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRecepcaoLote2").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     break;
 
@@ -241,7 +238,7 @@ namespace LorneNor
                     if (vVersaoServico == 4)
                     {
                         XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                        vRespostaWS = vNode.OuterXml.ToString();
+                        vRespostaWS = vNode.OuterXml;
                     }
                     else
                     {
@@ -250,12 +247,12 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                         else if (pSecretaria == "Sefaz.PR")
@@ -263,18 +260,18 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeConsultaNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     break;
@@ -286,13 +283,13 @@ namespace LorneNor
                         {
 
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetAutorizacaoLote").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
 
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetAutorizacao4").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else
@@ -302,12 +299,12 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetAutorizacao").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetRecepcao2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                         else
@@ -315,12 +312,12 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetAutorizacaoLote").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeRetRecepcao2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                     }
@@ -333,12 +330,12 @@ namespace LorneNor
                         if (pReflection.GetMethod("nfeInutilizacaoNF") != null)
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacao4").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     else
@@ -348,12 +345,12 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                         else if (pSecretaria == "Sefaz.PR")
@@ -361,18 +358,18 @@ namespace LorneNor
                             if (vVersaoServico == 3)
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                             else
                             {
                                 XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                                vRespostaWS = vNode.OuterXml.ToString();
+                                vRespostaWS = vNode.OuterXml;
                             }
                         }
                         else
                         {
                             XmlNode vNode = (XmlNode)pReflection.GetMethod("nfeInutilizacaoNF2").Invoke(vParametro, new object[] { vRecuperaXML });
-                            vRespostaWS = vNode.OuterXml.ToString();
+                            vRespostaWS = vNode.OuterXml;
                         }
                     }
                     break;
@@ -392,9 +389,8 @@ namespace LorneNor
             else
             {
                 vProxy = new WebProxy();
-                var _with2 = vProxy;
-                _with2.Address = new Uri(pEnderecoProxy);
-                _with2.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
+                vProxy.Address = new Uri(pEnderecoProxy);
+                vProxy.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
             }
 
             object vParametro = Activator.CreateInstance(pReflection);
@@ -402,10 +398,9 @@ namespace LorneNor
 
             pReflection.GetProperty("Url").SetValue(vParametro, pUrl, null);
             pReflection.GetProperty("Proxy").SetValue(vParametro, vProxy, null);
-            pReflection.GetMethod("ClientCertificates.Add");
             pReflection.GetProperty("Timeout").SetValue(vParametro, 60000, null);
-            X509CertificateCollection _with3 = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
-            _with3.Add(pCertificado);
+            X509CertificateCollection vCertificados = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
+            vCertificados.Add(pCertificado);
 
             SetaProtocoloTLS12();
 
@@ -439,43 +434,43 @@ namespace LorneNor
             {
                 case (int)TpcnEnvio.pcteRecepcaoLote:
                     XmlNode vNode = (XmlNode)pReflection.GetMethod("cteRecepcaoLote").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode.InnerXml.ToString();
+                    vRespostaWS = vNode.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pcteConsultaCT:
                     XmlNode vNode1 = (XmlNode)pReflection.GetMethod("cteConsultaCT").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode1.InnerXml.ToString();
+                    vRespostaWS = vNode1.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pcteRetRecepcao:
                     XmlNode vNode2 = (XmlNode)pReflection.GetMethod("cteRetRecepcao").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode2.InnerXml.ToString();
+                    vRespostaWS = vNode2.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pcteCancelamento:
                     XmlNode vNode3 = (XmlNode)pReflection.GetMethod("cteCancelamentoCT").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode3.InnerXml.ToString();
+                    vRespostaWS = vNode3.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pcteInutilizacao:
                     XmlNode vNode4 = (XmlNode)pReflection.GetMethod("cteInutilizacaoCT").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode4.InnerXml.ToString();
+                    vRespostaWS = vNode4.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pcteStatusServico:
                     //cUF, tpAmb, versaoDados, Any
                     XmlNode vNode5 = (XmlNode)pReflection.GetMethod("cteStatusServicoCT").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode5.InnerXml.ToString();
+                    vRespostaWS = vNode5.InnerXml;
                     break;
 
                 case 23:
                     XmlNode vNode7 = (XmlNode)pReflection.GetMethod("cteRecepcaoEvento").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode7.OuterXml.ToString();
+                    vRespostaWS = vNode7.OuterXml;
                     break;
 
                 case (int)TpcnEnvio.pcteRecepcaoOS:
                     XmlNode vNode8 = (XmlNode)pReflection.GetMethod("cteRecepcaoOS").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode8.OuterXml.ToString();
+                    vRespostaWS = vNode8.OuterXml;
                     break;
 
             }
@@ -495,9 +490,8 @@ namespace LorneNor
             else
             {
                 vProxy = new WebProxy();
-                var _with2 = vProxy;
-                _with2.Address = new Uri(pEnderecoProxy);
-                _with2.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
+                vProxy.Address = new Uri(pEnderecoProxy);
+                vProxy.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
             }
 
             object vParametro = Activator.CreateInstance(pReflection);
@@ -505,10 +499,9 @@ namespace LorneNor
 
             pReflection.GetProperty("Url").SetValue(vParametro, pUrl, null);
             pReflection.GetProperty("Proxy").SetValue(vParametro, vProxy, null);
-            pReflection.GetMethod("ClientCertificates.Add");
             pReflection.GetProperty("Timeout").SetValue(vParametro, 60000, null);
-            X509CertificateCollection _with3 = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
-            _with3.Add(pCertificado);
+            X509CertificateCollection vCertificados = (X509CertificateCollection)pReflection.GetProperty("ClientCertificates").GetValue(vParametro, null);
+            vCertificados.Add(pCertificado);
 
             SetaProtocoloTLS12();
 
@@ -538,31 +531,31 @@ namespace LorneNor
                 case (int)TpcnEnvio.pmdfeRecepcaoLote:
 
                     XmlNode vNode1 = (XmlNode)pReflection.GetMethod("mdfeRecepcaoLote").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode1.InnerXml.ToString();
+                    vRespostaWS = vNode1.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pmdfeRetRecepcao:
 
                     XmlNode vNode2 = (XmlNode)pReflection.GetMethod("mdfeRetRecepcao").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode2.InnerXml.ToString();
+                    vRespostaWS = vNode2.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pmdfeConsultaMDF:
 
                     XmlNode vNode3 = (XmlNode)pReflection.GetMethod("mdfeConsultaMDF").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode3.InnerXml.ToString();
+                    vRespostaWS = vNode3.InnerXml;
                     break;
 
                 case (int)TpcnEnvio.pmdfeRecepcaoEvento:
 
                     XmlNode vNode4 = (XmlNode)pReflection.GetMethod("mdfeRecepcaoEvento").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode4.OuterXml.ToString();
+                    vRespostaWS = vNode4.OuterXml;
                     break;
 
                 case (int)TpcnEnvio.pmdfeStatusServicoMDF:
 
                     XmlNode vNode5 = (XmlNode)pReflection.GetMethod("mdfeStatusServicoMDF").Invoke(vParametro, new object[] { vRecuperaXML });
-                    vRespostaWS = vNode5.InnerXml.ToString();
+                    vRespostaWS = vNode5.InnerXml;
                     break;
 
             }
@@ -1526,7 +1519,7 @@ namespace LorneNor
 
                     case 35:
 
-                        vRespostaWS = Processar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                        vRespostaWS = Processar(ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
 
                         if (vRespostaWS.Contains("Erro:"))
                         {
@@ -1537,7 +1530,7 @@ namespace LorneNor
 
                     case 36:
 
-                        vRespostaWS = Consultar((Int32)ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                        vRespostaWS = Consultar(ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pDirSchema, pXMLHeader, vXMLBody, vCertificado, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
 
                         if (vRespostaWS.Contains("Erro:"))
                         {
@@ -1588,9 +1581,9 @@ namespace LorneNor
                     string vException;
 
                     if (ex.InnerException != null)
-                        vException = ex.InnerException.Message.ToString();
+                        vException = ex.InnerException.Message;
                     else
-                        vException = ex.Message.ToString();
+                        vException = ex.Message;
 
                     if (vException.IndexOf("HTTP 403: Forbidden") > -1)
                     {
@@ -1638,15 +1631,15 @@ namespace LorneNor
 
         public static string ExecutaNFE(Int32 pProcesso, string pXMLBody, string pXMLHeader, string pSecretaria, string pURLSecretaria, string pDirSchema, string pCertificado, bool pAssinaXML, int pVersaoServico, string pDefaultProxy, string pEnderecoProxy, string pUsuarioProxy, string pSenhaProxy)
         {
-            EnviaNFE _with1 = null;
+            EnviaNFE vEnviaNFE = null;
             try
             {
-                _with1 = new EnviaNFE(pProcesso, pXMLBody, pXMLHeader, pSecretaria, pURLSecretaria, pDirSchema, pCertificado, pAssinaXML, pVersaoServico, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                vEnviaNFE = new EnviaNFE(pProcesso, pXMLBody, pXMLHeader, pSecretaria, pURLSecretaria, pDirSchema, pCertificado, pAssinaXML, pVersaoServico, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                 return vRespostaWS;
             }
             finally
             {
-                _with1 = null;
+                vEnviaNFE = null;
             }
         }
 

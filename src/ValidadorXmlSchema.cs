@@ -390,7 +390,7 @@ namespace LorneNor
                     // Event code 110110 is detected by text search anywhere in the document. CTe
                     // roots are left out because their events are validated by the generic CTe
                     // branch below.
-                    if (doc.InnerXml.ToString().Contains(@"<tpEvento>110110</tpEvento>"))
+                    if (doc.InnerXml.Contains(@"<tpEvento>110110</tpEvento>"))
                     {
                         if (!Operators.LikeString(doc.DocumentElement.Name, "*CTe*", Microsoft.VisualBasic.CompareMethod.Text))
                         {
@@ -407,7 +407,7 @@ namespace LorneNor
                     // there is still a separate path for eventoCTe.
                     if (!Operators.LikeString(doc.DocumentElement.Name, "*MDFe*", Microsoft.VisualBasic.CompareMethod.Text))
                     {
-                        if (doc.InnerXml.ToString().Contains(@"<tpEvento>110111</tpEvento>"))
+                        if (doc.InnerXml.Contains(@"<tpEvento>110111</tpEvento>"))
                         {
                             if (!Operators.LikeString(doc.DocumentElement.Name, "*CTe*", Microsoft.VisualBasic.CompareMethod.Text))
                             {
@@ -449,10 +449,10 @@ namespace LorneNor
 
                     // Any of these four event codes sends the document to the envConfRecebto
                     // schema.
-                    if (doc.InnerXml.ToString().Contains(@"<tpEvento>210200</tpEvento>") || 
-                        doc.InnerXml.ToString().Contains(@"<tpEvento>210210</tpEvento>") ||  
-                        doc.InnerXml.ToString().Contains(@"<tpEvento>210220</tpEvento>") ||
-                        doc.InnerXml.ToString().Contains(@"<tpEvento>210240</tpEvento>"))
+                    if (doc.InnerXml.Contains(@"<tpEvento>210200</tpEvento>") || 
+                        doc.InnerXml.Contains(@"<tpEvento>210210</tpEvento>") ||  
+                        doc.InnerXml.Contains(@"<tpEvento>210220</tpEvento>") ||
+                        doc.InnerXml.Contains(@"<tpEvento>210240</tpEvento>"))
                     {
                         if (!ValidaSCHEMAEveManDestNFe(ref doc, false, ref xMsgA))
                         {
@@ -1323,7 +1323,7 @@ namespace LorneNor
         /// </summary>
         private bool ValidaSCHEMATAGAnyMDFe(ref XmlDocument pXmldoc, string pTagVerificacao, string pNomeSchema, ref string ptxtMsg, string pVersao)
         {
-            if (pXmldoc.InnerXml.ToString().Contains("<" + pTagVerificacao + ">"))
+            if (pXmldoc.InnerXml.Contains("<" + pTagVerificacao + ">"))
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.LoadXml(pXmldoc.GetElementsByTagName(pTagVerificacao)[0].OuterXml);
@@ -1433,7 +1433,7 @@ namespace LorneNor
         /// </summary>
         private bool ValidaSCHEMATAGAnyCTe(ref XmlDocument pXmldoc, string pTagVerificacao, string pNomeSchema, ref string ptxtMsg, string pVersao)
         {
-            if (pXmldoc.InnerXml.ToString().Contains("<" + pTagVerificacao + ">"))
+            if (pXmldoc.InnerXml.Contains("<" + pTagVerificacao + ">"))
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.LoadXml(pXmldoc.GetElementsByTagName(pTagVerificacao)[0].OuterXml);
@@ -1500,7 +1500,7 @@ namespace LorneNor
                 {
                     // The modal check runs only when an infModal tag is present; its first
                     // attribute, versaoModal, gives the version of the mode schemas.
-                    if (pXmldoc.InnerXml.ToString().Contains("<infModal "))
+                    if (pXmldoc.InnerXml.Contains("<infModal "))
                     {
                         if (!(ValidaSCHEMATAGAnyCTe(ref pXmldoc, "rodo", "CTeModalRodoviario", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value) &&
                               ValidaSCHEMATAGAnyCTe(ref pXmldoc, "aereo", "CTeModalAereo", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value) &&
@@ -1519,7 +1519,7 @@ namespace LorneNor
                 }
                 else if (pNomeDocElement == "CTeOS")
                 {
-                    if (pXmldoc.InnerXml.ToString().Contains("<infModal "))
+                    if (pXmldoc.InnerXml.Contains("<infModal "))
                     {
                         // CTeOS has only the road mode schema, so only rodoOS is checked here.
                         if (!(ValidaSCHEMATAGAnyCTe(ref pXmldoc, "rodoOS", "cteModalRodoviarioOS", ref ptxtMsg, pXmldoc.GetElementsByTagName("infModal")[0].Attributes[0].Value)))
