@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.Runtime.InteropServices;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace LorneNor
 {
@@ -98,13 +97,9 @@ namespace LorneNor
                         X509CrlDistribPointExtension ex = new X509CrlDistribPointExtension(ext);
                         vCertificadoCRL = true;
                     }
-                    catch (Exception expr)
+                    catch (Exception)
                     {
-                        // Records and then clears the Visual Basic project error, so the exception
-                        // is discarded without reaching the caller.
-                        ProjectData.SetProjectError(expr);
-                        Exception vExcecao = expr;
-                        ProjectData.ClearProjectError();
+                        // The exception is discarded without reaching the caller.
                     }
                 }
 
@@ -118,11 +113,8 @@ namespace LorneNor
                         X509CnpjExtension ex = new X509CnpjExtension(ext);
                         vCertificadoCNPJ = true;
                     }
-                    catch (Exception expr)
+                    catch (Exception)
                     {
-                        ProjectData.SetProjectError(expr);
-                        Exception vExcecao = expr;
-                        ProjectData.ClearProjectError();
                     }
                 }
             }

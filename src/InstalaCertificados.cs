@@ -6,8 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Xml;
 
 namespace LorneNor
@@ -126,7 +124,7 @@ namespace LorneNor
                 // Binary, case-sensitive comparison. Only the first certificate with a matching
                 // subject is removed; others with the same subject stay.
                 foreach (X509Certificate2 lCertficadoLocalizado in lStore.Certificates)
-                    if (Operators.CompareString(lCertficadoLocalizado.Subject, lSubjectCertificado, false) == 0)
+                    if (lCertficadoLocalizado.Subject == lSubjectCertificado)
                     {
                         lCertificado = lCertficadoLocalizado;
                         break;

@@ -291,7 +291,7 @@ namespace LorneNor
 
             // enviNFe is handled outside the try. An exception from its check is thrown straight
             // to the caller without a trace entry.
-            if (Operators.CompareString(doc.DocumentElement.Name, "enviNFe", false) == 0)
+            if (doc.DocumentElement.Name == "enviNFe")
             {
                 if (!ValidaSCHEMAenviNFe(ref doc, false, ref xMsgA))
                 {
@@ -306,7 +306,7 @@ namespace LorneNor
                 // holds only the last result.
                 try
                 {
-                    if (Operators.CompareString(doc.DocumentElement.Name, "NFe", false) == 0)
+                    if (doc.DocumentElement.Name == "NFe")
                     {
                         if (!ValidaSCHEMANFe(ref doc, false, ref xMsgA))
                         {
@@ -315,7 +315,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "cancNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "cancNFe")
                     {
                         if (!ValidaSCHEMAcancNFe(ref doc, false, ref xMsgA))
                         {
@@ -324,7 +324,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "retCancNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "retCancNFe")
                     {
                         if (!ValidaSCHEMAretCancNFe(ref doc, false, ref xMsgA))
                         {
@@ -333,7 +333,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "inutNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "inutNFe")
                     {
                         if (!ValidaSCHEMAinutNFe(ref doc, false, ref xMsgA))
                         {
@@ -342,7 +342,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "retInutNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "retInutNFe")
                     {
                         if (!ValidaSCHEMAretInutNFe(ref doc, false, ref xMsgA))
                         {
@@ -351,7 +351,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "consSitNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "consSitNFe")
                     {
                         if (!ValidaSCHEMAConsSitNFe(ref doc, false, ref xMsgA))
                         {
@@ -360,7 +360,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "retConsSitNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "retConsSitNFe")
                     {
                         if (!ValidaSCHEMAretConsSitNFe(ref doc, false, ref xMsgA))
                         {
@@ -369,7 +369,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "consReciNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "consReciNFe")
                     {
                         if (!ValidaSCHEMAconsReciNFe(ref doc, false, ref xMsgA))
                         {
@@ -378,7 +378,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "consStatServ", false) == 0)
+                    if (doc.DocumentElement.Name == "consStatServ")
                     {
                         if (!ValidaSCHEMAconsStatServ(ref doc, false, ref xMsgA))
                         {
@@ -420,7 +420,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "consNFeDest", false) == 0)
+                    if (doc.DocumentElement.Name == "consNFeDest")
                     {
                         if (!ValidaSCHEMAConsNFeDest(ref doc, false, ref xMsgA))
                         {
@@ -429,7 +429,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "downloadNFe", false) == 0)
+                    if (doc.DocumentElement.Name == "downloadNFe")
                     {
                         if (!ValidaSCHEMANfeDownloadNF(ref doc, false, ref xMsgA))
                         {
@@ -438,7 +438,7 @@ namespace LorneNor
                         }
                     }
 
-                    if (Operators.CompareString(doc.DocumentElement.Name, "distDFeInt", false) == 0)
+                    if (doc.DocumentElement.Name == "distDFeInt")
                     {
                         if (!ValidaSCHEMANFeDistribuicaoDFe(ref doc, false, ref xMsgA))
                         {
@@ -497,15 +497,10 @@ namespace LorneNor
 "));
                     }
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    // The exception is recorded in the VB project error state and then cleared,
-                    // matching the pattern used elsewhere. The trace is written before the message
-                    // is returned rather than thrown.
-                    ProjectData.SetProjectError(ex1);
-                    var ex = ex1;
+                    // The trace is written before the message is returned rather than thrown.
                     xMsg += ex.Message;
-                    ProjectData.ClearProjectError();
                     TraceProcess.InsereTrace("ValidaSchemaXML", xMsgSC, xMsg, xStart, DateTime.Now, "Excecao");
                     return xMsg;
                 }
@@ -586,11 +581,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 // Unexpected errors are thrown again with only the message, so the stack trace is
                 // lost. A missing file or a schema failure returns false instead.
@@ -640,11 +631,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -686,11 +673,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -732,11 +715,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -778,11 +757,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -824,11 +799,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -892,11 +863,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -938,11 +905,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -984,11 +947,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1030,11 +989,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1076,11 +1031,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1122,11 +1073,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1168,11 +1115,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1213,11 +1156,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1259,11 +1198,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1305,11 +1240,7 @@ namespace LorneNor
 
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                txtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                txtMsg = ex.Message;
 
                 throw new Exception(txtMsg);
             }
@@ -1417,11 +1348,7 @@ namespace LorneNor
             }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                ptxtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                ptxtMsg = ex.Message;
 
                 return false;
             }
@@ -1532,11 +1459,7 @@ namespace LorneNor
             }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
-
-                Exception ex1 = ex;
-                ptxtMsg = ex1.Message;
-                ProjectData.ClearProjectError();
+                ptxtMsg = ex.Message;
 
                 return false;
             }
