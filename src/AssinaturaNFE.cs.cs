@@ -57,13 +57,13 @@ namespace LorneNor
             bool vCertificadoCRL = false;
             bool vCertificadoCNPJ = false;
 
-            foreach (System.Security.Cryptography.X509Certificates.X509Extension ext in Certificado.Extensions)
+            foreach (X509Extension ext in Certificado.Extensions)
             {
                 // Basic Constraints extension. A certificate marked as a certificate authority is
                 // refused later, so only end-entity certificates can sign.
                 if (ext.Oid.Value == "2.5.29.19")
                 {
-                    System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension ex = ((System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension)(ext));
+                    X509BasicConstraintsExtension ex = (X509BasicConstraintsExtension)ext;
                     if (ex.CertificateAuthority)
                     {
                         vCertificadoAC = true;
@@ -72,7 +72,7 @@ namespace LorneNor
 
                 if (ext.Oid.Value == "2.5.29.15")
                 {
-                    System.Security.Cryptography.X509Certificates.X509KeyUsageExtension ex = ((System.Security.Cryptography.X509Certificates.X509KeyUsageExtension)(ext));
+                    X509KeyUsageExtension ex = (X509KeyUsageExtension)ext;
 
                     // KeyUsages is a flag set in which DigitalSignature is 128 and NonRepudiation
                     // is 64. Reaching 192 needs at least one flag of value 128 or more, so a
@@ -83,14 +83,10 @@ namespace LorneNor
                     }
                 }
 
-                if (ext.Oid.Value == "2.5.29.37")
-                {
-                };
-
                 // CRL Distribution Points extension. The flag is set only if
                 // X509CrlDistribPointExtension can be built from it; a parse failure is swallowed
                 // and leaves the flag false.
-                if (("2.5.29.31".Trim() == ext.Oid.Value.Trim()))
+                if (ext.Oid.Value == "2.5.29.31")
                 {
                     try
                     {
@@ -106,7 +102,7 @@ namespace LorneNor
                 // Subject Alternative Name extension, where the CNPJ is read by X509CnpjExtension.
                 // An exception from that parse is swallowed and leaves vCertificadoCNPJ false, so
                 // the error thrown below reports a missing CNPJ.
-                if (("2.5.29.17".Trim() == ext.Oid.Value.Trim()))
+                if (ext.Oid.Value == "2.5.29.17")
                 {
                     try
                     {
@@ -168,8 +164,7 @@ namespace LorneNor
                         // Its value becomes the reference URI, e.g. Id="NFe123" gives "#NFe123".
                         // With no such attribute the URI stays empty, which references the whole
                         // copied element.
-                        long limit = item.Attributes.Count - 1;
-                        for (int i = 0; i <= limit; i++)
+                        for (int i = 0; i < item.Attributes.Count; i++)
                         {
                             if (item.Attributes.Item(i).Name.ToUpper() == "ID")
                             {
@@ -182,7 +177,7 @@ namespace LorneNor
                             vreferenciaURI = "#" + vreferenciaURI;
                         }
 
-                        XmlElement _docXmL = (XmlElement)_doc.DocumentElement;
+                        XmlElement _docXmL = _doc.DocumentElement;
                         // The reference "#Id" is resolved inside the copied parent, so infNFe must
                         // carry the same Id there as in xmlDoc.
                         XmlElement _xmlsig = EfetuaAssinaturaDigital(ref _docXmL, vreferenciaURI);
@@ -214,8 +209,7 @@ namespace LorneNor
                             item.ParentNode.RemoveChild(_signilist[0]);
                         }
                         string vreferenciaURI = "";
-                        long limit = item.Attributes.Count - 1;
-                        for (int i = 0; i <= limit; i++)
+                        for (int i = 0; i < item.Attributes.Count; i++)
                         {
                             if (item.Attributes.Item(i).Name.ToUpper() == "ID")
                             {
@@ -228,7 +222,7 @@ namespace LorneNor
                             vreferenciaURI = "#" + vreferenciaURI;
                         }
 
-                        XmlElement _docXmL = (XmlElement)_doc.DocumentElement;
+                        XmlElement _docXmL = _doc.DocumentElement;
                         XmlElement _xmlsig = EfetuaAssinaturaDigital(ref _docXmL, vreferenciaURI);
 
                         XmlDocumentFragment _fragmentXmlSig = xmlDoc.CreateDocumentFragment();
@@ -249,8 +243,7 @@ namespace LorneNor
                         infCanc.ParentNode.RemoveChild(_signilist[0]);
                     }
                     string vreferenciaURI = "";
-                    long limit = infCanc.Attributes.Count - 1;
-                    for (int i = 0; i <= limit; i++)
+                    for (int i = 0; i < infCanc.Attributes.Count; i++)
                     {
                         if (infCanc.Attributes.Item(i).Name.ToUpper() == "ID")
                         {
@@ -284,8 +277,7 @@ namespace LorneNor
                         infInut.ParentNode.RemoveChild(_signilist[0]);
                     }
                     string vreferenciaURI = "";
-                    long limit = infInut.Attributes.Count - 1;
-                    for (int i = 0; i <= limit; i++)
+                    for (int i = 0; i < infInut.Attributes.Count; i++)
                     {
                         if (infInut.Attributes.Item(i).Name.ToUpper() == "ID")
                         {
@@ -318,8 +310,7 @@ namespace LorneNor
                         infProt.ParentNode.RemoveChild(_signilist[0]);
                     }
                     string vreferenciaURI = "";
-                    long limit = infProt.Attributes.Count - 1;
-                    for (int i = 0; i <= limit; i++)
+                    for (int i = 0; i < infProt.Attributes.Count; i++)
                     {
                         if (infProt.Attributes.Item(i).Name.ToUpper() == "ID")
                         {
@@ -396,7 +387,6 @@ namespace LorneNor
                         }
                         else if (na.Name == "xmlns:p1")
                         {
-                            string xmlns = na.InnerXml.ToUpper();
                             isTipos = true;
                             break;
                         }
@@ -438,8 +428,7 @@ namespace LorneNor
                             _doc.LoadXml(PedidoItem.ParentNode.OuterXml);
 
                             string vreferenciaURI = "";
-                            long limit = PedidoItem.Attributes.Count - 1;
-                            for (int i = 0; i <= limit; i++)
+                            for (int i = 0; i < PedidoItem.Attributes.Count; i++)
                             {
                                 if (PedidoItem.Attributes.Item(i).Name.ToUpper() == "ID")
                                 {
@@ -449,7 +438,7 @@ namespace LorneNor
                             }
                             if (vreferenciaURI != "") vreferenciaURI = "#" + vreferenciaURI;
 
-                            XmlElement _docXmL = (XmlElement)_doc.DocumentElement;
+                            XmlElement _docXmL = _doc.DocumentElement;
                             XmlElement _xmlsig = EfetuaAssinaturaDigital(ref _docXmL, vreferenciaURI);
 
                             XmlDocumentFragment _fragmentXmlSig = xmlDoc.CreateDocumentFragment();
@@ -495,9 +484,9 @@ namespace LorneNor
                 else if (xmlDoc.DocumentElement.Name == "eventoCTe" | xmlDoc.DocumentElement.Name == "CTe")
                 {
                     //Busca pela tag  do evento.
-                    XmlNodeList infCTe = xmlDoc.GetElementsByTagName("infEvento", "http://www.portalfiscal.inf.br/cte");
+                    XmlNodeList infEvento = xmlDoc.GetElementsByTagName("infEvento", "http://www.portalfiscal.inf.br/cte");
 
-                    foreach (XmlNode item in infCTe)
+                    foreach (XmlNode item in infEvento)
                     {
                         XmlDocument _doc = new XmlDocument();
                         _doc.PreserveWhitespace = true;
@@ -508,8 +497,7 @@ namespace LorneNor
                             item.ParentNode.RemoveChild(_signilist[0]);
                         }
                         string vreferenciaURI = "";
-                        long limit = item.Attributes.Count - 1;
-                        for (int i = 0; i <= limit; i++)
+                        for (int i = 0; i < item.Attributes.Count; i++)
                         {
                             if (item.Attributes.Item(i).Name.ToUpper() == "ID")
                             {
@@ -522,7 +510,7 @@ namespace LorneNor
                             vreferenciaURI = "#" + vreferenciaURI;
                         }
 
-                        XmlElement _docXmL = (XmlElement)_doc.DocumentElement;
+                        XmlElement _docXmL = _doc.DocumentElement;
                         XmlElement _xmlsig = EfetuaAssinaturaDigital(ref _docXmL, vreferenciaURI);
 
                         XmlDocumentFragment _fragmentXmlSig = xmlDoc.CreateDocumentFragment();
@@ -553,14 +541,13 @@ namespace LorneNor
                     for (int i = _signilist.Count - 1; i >= 0; i--)
                         _signilist[i].ParentNode.RemoveChild(_signilist[i]);
                     string vreferenciaURI = "";
-                    XmlNode _signiXmlList;
+                    XmlNode _elementoId;
                     // A single element carrying Id becomes the reference target. With none, or
                     // several, the URI stays empty and the whole document is signed.
                     XmlNodeList _attIdXmL = xmlDoc.SelectNodes("//*[@Id]");
                     if (_attIdXmL.Count == 1)
                     {
-                        long limit = _attIdXmL[0].Attributes.Count - 1;
-                        for (int i = 0; i <= limit; i++)
+                        for (int i = 0; i < _attIdXmL[0].Attributes.Count; i++)
                         {
                             if (_attIdXmL[0].Attributes.Item(i).Name.ToUpper() == "ID")
                             {
@@ -568,16 +555,16 @@ namespace LorneNor
                                 break;
                             }
                         }
-                        _signiXmlList = _attIdXmL[0];
+                        _elementoId = _attIdXmL[0];
                     }
                     else
                     {
-                        _signiXmlList = xmlDoc.DocumentElement;
+                        _elementoId = xmlDoc.DocumentElement;
                     }
 
                     // The signature is always computed over the root element, even when the
                     // reference points at one element inside it.
-                    XmlElement vDocElement = (XmlElement)xmlDoc.DocumentElement;
+                    XmlElement vDocElement = xmlDoc.DocumentElement;
                     XmlElement _xmlsig = EfetuaAssinaturaDigital(ref vDocElement, vreferenciaURI);
 
                     XmlDocumentFragment _fragmentXmlSig = xmlDoc.CreateDocumentFragment();
@@ -588,13 +575,13 @@ namespace LorneNor
                         // The signature goes beside the Id element, under its parent. The root
                         // element always has a parent (the document), so the else path is not
                         // reached from this code.
-                        if (_signiXmlList.ParentNode != null)
+                        if (_elementoId.ParentNode != null)
                         {
-                            _signiXmlList.ParentNode.AppendChild(_fragmentXmlSig);
+                            _elementoId.ParentNode.AppendChild(_fragmentXmlSig);
                         }
                         else
                         {
-                            _signiXmlList.AppendChild(_fragmentXmlSig);
+                            _elementoId.AppendChild(_fragmentXmlSig);
                         }
                     }
                     else
@@ -615,7 +602,7 @@ namespace LorneNor
 
         public static string AssinaNFE(string pNomeCertificado, ref string pXML)
         {
-            AssinaturaNFE ccc = null;
+            AssinaturaNFE vAssinatura = null;
             try
             {
                 DateTime vDtIni = System.DateTime.Now;
@@ -623,14 +610,14 @@ namespace LorneNor
                 string vMetodo = "pNomeCertificado = " + pNomeCertificado + System.Environment.NewLine + "pXML = " + pXML;
                 try
                 {
-                    ccc = new AssinaturaNFE(pNomeCertificado, pXML);
+                    vAssinatura = new AssinaturaNFE(pNomeCertificado, pXML);
 
-                    pXML = ccc.vXMLSaida;
+                    pXML = vAssinatura.vXMLSaida;
                     TraceProcess.InsereTrace("AssinaNFE", vMetodo, pXML, vDtIni, System.DateTime.Now, "OK");
 
                     // Returns vErro, which can be non-null only when the constructor did not
                     // throw, e.g. the "select a certificate" message.
-                    return ccc.vErro;
+                    return vAssinatura.vErro;
                 }
                 catch (Exception exc)
                 {
@@ -648,7 +635,7 @@ namespace LorneNor
             }
             finally
             {
-                ccc = null;
+                vAssinatura = null;
             }
         }
 
@@ -791,11 +778,11 @@ namespace LorneNor
         /// <summary>
         /// Returns the success text; an unknown subject makes the certificate lookup throw.
         /// </summary>
-        internal static string ValidaCertificado(string vCertificado)
+        internal static string ValidaCertificado(string pCertificado)
         {
             X509Certificate2 vCertificadoDigital;
 
-            vCertificadoDigital = X509Utilities.GetCertificateBySubject(vCertificado);
+            vCertificadoDigital = X509Utilities.GetCertificateBySubject(pCertificado);
 
             return "Certificado correto";
         }
@@ -810,22 +797,20 @@ namespace LorneNor
         private XmlDocument AssinaElementoNFSeSAO(XmlDocument pDocumento, X509Certificate2 pCertificado, string pTagName)
         {
             string vDataAssinada;
-            KeyInfo vKeyInfo = new KeyInfo();
             // The cast needs a key exposed as RSACryptoServiceProvider; any other key type throws
             // InvalidCastException.
-            RSACryptoServiceProvider pRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
-            vKeyInfo.AddClause(new KeyInfoX509Data(pCertificado));
+            RSACryptoServiceProvider vRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
 
 
-            foreach (XmlElement vElementos in pDocumento.GetElementsByTagName(pTagName))
+            foreach (XmlElement vElemento in pDocumento.GetElementsByTagName(pTagName))
             {
                 string vsignatureValue = string.Empty;
-                vDataAssinada = vElementos.InnerText;
+                vDataAssinada = vElemento.InnerText;
                 byte[] vByteArray = System.Text.Encoding.Default.GetBytes(vDataAssinada);
                 SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
-                byte[] arrPrivateKey = pRSAKey.SignHash(sha1.ComputeHash(vByteArray), System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA1"));
-                vsignatureValue = System.Convert.ToBase64String(arrPrivateKey);
-                vElementos.InnerText = vsignatureValue;
+                byte[] vBytesAssinatura = vRSAKey.SignHash(sha1.ComputeHash(vByteArray), System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA1"));
+                vsignatureValue = System.Convert.ToBase64String(vBytesAssinatura);
+                vElemento.InnerText = vsignatureValue;
  
             }
             return pDocumento;
@@ -840,7 +825,7 @@ namespace LorneNor
         {
             string vDataAssinada;
             KeyInfo vKeyInfo = new KeyInfo();
-            RSACryptoServiceProvider pRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
+            RSACryptoServiceProvider vRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
             vKeyInfo.AddClause(new KeyInfoX509Data(pCertificado));
 
             string vPREFIX = "";
@@ -878,7 +863,7 @@ namespace LorneNor
                     }
 
                     SignedXml vSignedXml = new SignedXml(vElemento);
-                    vSignedXml.SigningKey = pRSAKey;
+                    vSignedXml.SigningKey = vRSAKey;
                     vSignedXml.KeyInfo = vKeyInfo;
 
                     Reference vReference = new Reference();
@@ -908,9 +893,8 @@ namespace LorneNor
         {
             XmlDocument vDocXML = pDocumento;
 
-            RSACryptoServiceProvider vRSAKey = new RSACryptoServiceProvider();
+            RSACryptoServiceProvider vRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
             KeyInfo vKeyInfo = new KeyInfo();
-            vRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
             vKeyInfo.AddClause(new KeyInfoX509Data(pCertificado));
 
             SignedXml vSignedXml = new SignedXml(vDocXML);
@@ -936,7 +920,6 @@ namespace LorneNor
 
         static private XmlDocument AssinaNFSeGoiania(XmlDocument pDocumento, X509Certificate2 pCertificado, string pParentElementName, string pElementName)
         {
-            string vDataAssinada;
             KeyInfo vKeyInfo = new KeyInfo();
             RSACryptoServiceProvider vRSAKey = (RSACryptoServiceProvider)pCertificado.PrivateKey;
             vKeyInfo.AddClause(new KeyInfoX509Data(pCertificado));
@@ -949,7 +932,6 @@ namespace LorneNor
                 XmlElement vElemento = (XmlElement)vElementoPai.GetElementsByTagName(pElementName)[vElementoPai.GetElementsByTagName(pElementName).Count - 1];
                 if (vElemento != null)
                 {
-                    vDataAssinada = "";
                     SignedXml vSignedXml = new SignedXml(vElemento);
                     vSignedXml.SigningKey = vRSAKey;
                     vSignedXml.KeyInfo = vKeyInfo;
