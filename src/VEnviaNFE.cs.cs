@@ -82,22 +82,22 @@ namespace LorneNor
 
             if (pCabecalho != null)
             {
-                object vParameter2 = Activator.CreateInstance(pCabecalho);
+                object vCabecalhoMsg = Activator.CreateInstance(pCabecalho);
 
                 vRecuperaXML.InnerXml = pXMLBody;
-                XmlDocument vCabecalhoCTe = new XmlDocument();
-                vCabecalhoCTe.InnerXml = pXMLHeader;
-                XmlNodeList vNLista = vCabecalhoCTe.SelectNodes("//*");
+                XmlDocument vXMLCabecalho = new XmlDocument();
+                vXMLCabecalho.InnerXml = pXMLHeader;
+                XmlNodeList vNLista = vXMLCabecalho.SelectNodes("//*");
                 foreach (XmlNode vLista in vNLista)
                 {
                     if (vLista.Name == "cUF")
-                        pCabecalho.GetProperty("cUF").SetValue(vParameter2, vLista.InnerXml, null);
+                        pCabecalho.GetProperty("cUF").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
 
                     if (vLista.Name == "versaoDados")
-                        pCabecalho.GetProperty("versaoDados").SetValue(vParameter2, vLista.InnerXml, null);
+                        pCabecalho.GetProperty("versaoDados").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
                 }
 
-                pReflection.GetProperty("nfeCabecMsgValue").SetValue(vParametro, vParameter2, null);
+                pReflection.GetProperty("nfeCabecMsgValue").SetValue(vParametro, vCabecalhoMsg, null);
 
             }
             else
@@ -394,7 +394,7 @@ namespace LorneNor
             }
 
             object vParametro = Activator.CreateInstance(pReflection);
-            object vParameter2 = Activator.CreateInstance(pCabecalho);
+            object vCabecalhoMsg = Activator.CreateInstance(pCabecalho);
 
             pReflection.GetProperty("Url").SetValue(vParametro, pUrl, null);
             pReflection.GetProperty("Proxy").SetValue(vParametro, vProxy, null);
@@ -408,25 +408,25 @@ namespace LorneNor
 
             XmlDocument vRecuperaXML = new XmlDocument();
             vRecuperaXML.InnerXml = pXMLBody;
-            XmlDocument vCabecalhoCTe = new XmlDocument();
-            vCabecalhoCTe.InnerXml = pXMLHeader;
-            XmlNodeList vNLista = vCabecalhoCTe.SelectNodes("//*");
+            XmlDocument vXMLCabecalho = new XmlDocument();
+            vXMLCabecalho.InnerXml = pXMLHeader;
+            XmlNodeList vNLista = vXMLCabecalho.SelectNodes("//*");
             foreach (XmlNode vLista in vNLista)
             {
                 if (vLista.Name == "cUF")
-                    pCabecalho.GetProperty("cUF").SetValue(vParameter2, vLista.InnerXml, null);
+                    pCabecalho.GetProperty("cUF").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
 
                 if (vLista.Name == "versaoDados")
-                    pCabecalho.GetProperty("versaoDados").SetValue(vParameter2, vLista.InnerXml, null);
+                    pCabecalho.GetProperty("versaoDados").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
             }
 
             try
             {
-                pReflection.GetProperty("cteCabecMsgValue").SetValue(vParametro, vParameter2, null);
+                pReflection.GetProperty("cteCabecMsgValue").SetValue(vParametro, vCabecalhoMsg, null);
             }
             catch
             {
-                pReflection.GetProperty("cteCabecMsg").SetValue(vParametro, vParameter2, null);
+                pReflection.GetProperty("cteCabecMsg").SetValue(vParametro, vCabecalhoMsg, null);
             }
 
             //Executa os serviços ao Sefaz
@@ -495,7 +495,7 @@ namespace LorneNor
             }
 
             object vParametro = Activator.CreateInstance(pReflection);
-            object vParameter2 = Activator.CreateInstance(pCabecalho);
+            object vCabecalhoMsg = Activator.CreateInstance(pCabecalho);
 
             pReflection.GetProperty("Url").SetValue(vParametro, pUrl, null);
             pReflection.GetProperty("Proxy").SetValue(vParametro, vProxy, null);
@@ -510,20 +510,20 @@ namespace LorneNor
             XmlDocument vRecuperaXML = new XmlDocument();
             vRecuperaXML.InnerXml = pXMLBody;
 
-            XmlDocument vCabecalhoCTe = new XmlDocument();
-            vCabecalhoCTe.InnerXml = pXMLHeader;
+            XmlDocument vXMLCabecalho = new XmlDocument();
+            vXMLCabecalho.InnerXml = pXMLHeader;
 
-            XmlNodeList vNLista = vCabecalhoCTe.SelectNodes("//*");
+            XmlNodeList vNLista = vXMLCabecalho.SelectNodes("//*");
             foreach (XmlNode vLista in vNLista)
             {
                 if (vLista.Name == "cUF")
-                    pCabecalho.GetProperty("cUF").SetValue(vParameter2, vLista.InnerXml, null);
+                    pCabecalho.GetProperty("cUF").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
 
                 if (vLista.Name == "versaoDados")
-                    pCabecalho.GetProperty("versaoDados").SetValue(vParameter2, vLista.InnerXml, null);
+                    pCabecalho.GetProperty("versaoDados").SetValue(vCabecalhoMsg, vLista.InnerXml, null);
             }
 
-            pReflection.GetProperty("mdfeCabecMsgValue").SetValue(vParametro, vParameter2, null);
+            pReflection.GetProperty("mdfeCabecMsgValue").SetValue(vParametro, vCabecalhoMsg, null);
 
             //Executa os serviços ao Sefaz
             switch (pServico)
@@ -1154,18 +1154,18 @@ namespace LorneNor
 
                     case 10:
                         //'cteRetRecepcao
-                        Assembly vAssemblyRetRecapcao;
-                        Type vReflectionRetRecapcao, vCabecalhoRetRecapcao;
-                        vAssemblyRetRecapcao = Assembly.GetExecutingAssembly();
-                        vReflectionRetRecapcao = vAssemblyRetRecapcao.GetType("LorneNor." + pSecretaria + ".cteRetRecepcao.CteRetRecepcao");
-                        vCabecalhoRetRecapcao = vAssemblyRetRecapcao.GetType("LorneNor." + pSecretaria + ".cteRetRecepcao.cteCabecMsg");
+                        Assembly vAssemblyRetRecepcao;
+                        Type vReflectionRetRecepcao, vCabecalhoRetRecepcao;
+                        vAssemblyRetRecepcao = Assembly.GetExecutingAssembly();
+                        vReflectionRetRecepcao = vAssemblyRetRecepcao.GetType("LorneNor." + pSecretaria + ".cteRetRecepcao.CteRetRecepcao");
+                        vCabecalhoRetRecepcao = vAssemblyRetRecepcao.GetType("LorneNor." + pSecretaria + ".cteRetRecepcao.cteCabecMsg");
 
-                        if (vReflectionRetRecapcao == null || vCabecalhoRetRecapcao == null)
+                        if (vReflectionRetRecepcao == null || vCabecalhoRetRecepcao == null)
                         {
-                            vReflectionRetRecapcao = vAssemblyRetRecapcao.GetType("LorneNor.SefazVirtual.RS.cteRetRecepcao.CteRetRecepcao");
-                            vCabecalhoRetRecapcao = vAssemblyRetRecapcao.GetType("LorneNor.SefazVirtual.RS.cteRetRecepcao.cteCabecMsg");
+                            vReflectionRetRecepcao = vAssemblyRetRecepcao.GetType("LorneNor.SefazVirtual.RS.cteRetRecepcao.CteRetRecepcao");
+                            vCabecalhoRetRecepcao = vAssemblyRetRecepcao.GetType("LorneNor.SefazVirtual.RS.cteRetRecepcao.cteCabecMsg");
                         }
-                            vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRetRecapcao, vCabecalhoRetRecapcao, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                            vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRetRecepcao, vCabecalhoRetRecepcao, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
                     case 11:
@@ -1227,16 +1227,16 @@ namespace LorneNor
                     case 33:
 
                         {
-                            Assembly pAssemblyNFSe = Assembly.Load("NFSe_" + vSecretariaNFSe);
-                            Type vReflectionNFSe = pAssemblyNFSe.GetType("NFSe.ProcessaNFSe");
-                            object pObj = Activator.CreateInstance(vReflectionNFSe);
+                            Assembly vAssemblyNFSe = Assembly.Load("NFSe_" + vSecretariaNFSe);
+                            Type vReflectionNFSe = vAssemblyNFSe.GetType("NFSe.ProcessaNFSe");
+                            object vObj = Activator.CreateInstance(vReflectionNFSe);
 
-                            vRespostaWS = vReflectionNFSe.GetMethod("ProcessaTransacao").Invoke(pObj,
+                            vRespostaWS = vReflectionNFSe.GetMethod("ProcessaTransacao").Invoke(vObj,
                                 new object[] { ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pSecretaria, pDirSchema, pXMLHeader, vXMLBody, X509, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy, vSchemaLocation, vMunicipioNFSE }).ToString();
 
                             try
                             {
-                                string xmlAssinado = vReflectionNFSe.GetMethod("AssinarXML").Invoke(pObj,
+                                string xmlAssinado = vReflectionNFSe.GetMethod("AssinarXML").Invoke(vObj,
                                     new object[] { X509, vXMLBody, vMunicipioNFSE, vProcesso }).ToString();
 
                                 if (xmlAssinado != "")
@@ -1350,19 +1350,19 @@ namespace LorneNor
                         //'nfeDownloadNF
 
                         Assembly vAssemblyDownloadNFe;
-                        Type vReflectionDonwloadNFe, vCabecalhoDownloadNFe;
+                        Type vReflectionDownloadNFe, vCabecalhoDownloadNFe;
 
                         vAssemblyDownloadNFe = Assembly.GetExecutingAssembly();
-                        vReflectionDonwloadNFe = vAssemblyDownloadNFe.GetType("LorneNor." + pSecretaria + ".nfeDownloadNF.NfeDownloadNF");
+                        vReflectionDownloadNFe = vAssemblyDownloadNFe.GetType("LorneNor." + pSecretaria + ".nfeDownloadNF.NfeDownloadNF");
                         vCabecalhoDownloadNFe = vAssemblyDownloadNFe.GetType("LorneNor." + pSecretaria + ".nfeDownloadNF.nfeCabecMsg");
 
-                        if (vReflectionDonwloadNFe == null || vCabecalhoDownloadNFe == null)
+                        if (vReflectionDownloadNFe == null || vCabecalhoDownloadNFe == null)
                         {
-                            vReflectionDonwloadNFe = vAssemblyDownloadNFe.GetType("LorneNor.SefazVirtual.BR.nfeDownloadNF.NfeDownloadNF");
+                            vReflectionDownloadNFe = vAssemblyDownloadNFe.GetType("LorneNor.SefazVirtual.BR.nfeDownloadNF.NfeDownloadNF");
                             vCabecalhoDownloadNFe = vAssemblyDownloadNFe.GetType("LorneNor.SefazVirtual.BR.nfeDownloadNF.nfeCabecMsg");
                         }
 
-                        vRespostaWS = ProcessaNfe(vProcesso, vUrl, vXMLBody, vXMLHeader, pSecretaria, X509, vReflectionDonwloadNFe, vCabecalhoDownloadNFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
+                        vRespostaWS = ProcessaNfe(vProcesso, vUrl, vXMLBody, vXMLHeader, pSecretaria, X509, vReflectionDownloadNFe, vCabecalhoDownloadNFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
                     case 23:
                         //'cteRecepcaoEvento
@@ -1491,11 +1491,11 @@ namespace LorneNor
                         break;
                     case 30:
                         {
-                            Assembly pAssemblyNFeOutros = Assembly.Load("NFSe_Download");
-                            Type vReflectionNFeOutros = pAssemblyNFeOutros.GetType("NFSe.ProcessaNFSe");
-                            object pObj = Activator.CreateInstance(vReflectionNFeOutros);
+                            Assembly vAssemblyNFeOutros = Assembly.Load("NFSe_Download");
+                            Type vReflectionNFeOutros = vAssemblyNFeOutros.GetType("NFSe.ProcessaNFSe");
+                            object vObj = Activator.CreateInstance(vReflectionNFeOutros);
 
-                            vRespostaWS = vReflectionNFeOutros.GetMethod("ProcessaTransacao").Invoke(pObj,
+                            vRespostaWS = vReflectionNFeOutros.GetMethod("ProcessaTransacao").Invoke(vObj,
                                 new object[] { ComunicadorSefaz.vCodTransacao, vProcesso, vUrl, pSecretaria, pDirSchema, pXMLHeader, vXMLBody, X509, ComunicadorSefaz.vTraceProc, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy, "PedidoConsultaNFePeriodo_v01.xsd", vMunicipioNFSE }).ToString();
                         }
                         break;
