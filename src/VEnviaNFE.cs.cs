@@ -689,7 +689,7 @@ namespace LorneNor
                 switch (vProcesso)
                 {
                     // nfeRecepcaoLote
-                    case 1:
+                    case (int)TpcnEnvio.pnfeRecepcaoLoteNf:
                         switch (pVersaoServico)
                         {
                             case 2:
@@ -751,7 +751,7 @@ namespace LorneNor
                         }
 
                         break;
-                    case 2:
+                    case (int)TpcnEnvio.pnfeConsultaNf:
                         //'nfeConsultaNF
                         switch (pVersaoServico)
                         {
@@ -830,7 +830,7 @@ namespace LorneNor
                                 break;
                         }
                         break;
-                    case 3:
+                    case (int)TpcnEnvio.pnfeRetRecepcao:
                         //'nfeRetAutorizacao
 
                         switch (pVersaoServico)
@@ -890,7 +890,7 @@ namespace LorneNor
                                 break;
                         }
                         break;
-                    case 5:
+                    case (int)TpcnEnvio.pnfeInutilizacaoNF:
                         //'nfeInutilizacao2
 
                         switch (pVersaoServico)
@@ -974,7 +974,7 @@ namespace LorneNor
                         }
 
                         break;
-                    case 6:
+                    case (int)TpcnEnvio.pnfeStatusServicoNF:
                         //'nfeStatusServicoNF
 
                         switch (pVersaoServico)
@@ -1056,7 +1056,7 @@ namespace LorneNor
                         }
 
                         break;
-                    case 7:
+                    case (int)TpcnEnvio.pnfeConsultaCadastro:
                         //'nfeConsultaCadastro
 
                         switch (pVersaoServico)
@@ -1120,7 +1120,7 @@ namespace LorneNor
 
                         }
                         break;
-                    case 8:
+                    case (int)TpcnEnvio.pcteRecepcaoLote:
                         //'cteRecepcaoLote
                         Assembly vAssemblyLote;
                         Type vReflectionLote, vCabecalhoLote;
@@ -1136,7 +1136,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionLote, vCabecalhoLote,pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 9:
+                    case (int)TpcnEnvio.pcteConsultaCT:
                         //'cteConsultaCT
                         Assembly vAssemblyConsultaCT;
                         Type vReflectionConsultaCT, vCabecalhoConsultaCT;
@@ -1152,7 +1152,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionConsultaCT, vCabecalhoConsultaCT, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 10:
+                    case (int)TpcnEnvio.pcteRetRecepcao:
                         //'cteRetRecepcao
                         Assembly vAssemblyRetRecepcao;
                         Type vReflectionRetRecepcao, vCabecalhoRetRecepcao;
@@ -1168,7 +1168,7 @@ namespace LorneNor
                             vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRetRecepcao, vCabecalhoRetRecepcao, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 11:
+                    case (int)TpcnEnvio.pcteCancelamento:
                         //'cteCancelamentoCT
                         Assembly vAssemblyCancelaCT;
                         Type vReflectionCancelaCT, vCabecalhoCancelaCT;
@@ -1184,7 +1184,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionCancelaCT, vCabecalhoCancelaCT, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 12:
+                    case (int)TpcnEnvio.pcteInutilizacao:
                         //'cteInutilizacaoCT
                         Assembly vAssemblyInutilizacaoCT;
                         Type vReflectionInutilizacaoCT, vCabecalhoInutilizacaoCT;
@@ -1200,7 +1200,7 @@ namespace LorneNor
                             vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionInutilizacaoCT, vCabecalhoInutilizacaoCT, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 13:
+                    case (int)TpcnEnvio.pcteStatusServico:
                         //'cteStatusServicoCT
                         Assembly vAssemblyStatusCT;
                         Type vReflectionStatusCT, vCabecalhoStatusCT;
@@ -1249,7 +1249,7 @@ namespace LorneNor
                         }
 
                         break;
-                    case 20:
+                    case (int)TpcnEnvio.pnfeRecepcaoEvento:
                         //'nfeRecepcaoEvento
                         Assembly vAssemblyEvento;
                         Type vReflectionEvt, vCabecalhoEvt;
@@ -1321,7 +1321,7 @@ namespace LorneNor
                             vRespostaWS = ProcessaNfe(vProcesso, vUrl, vXMLBody, vXMLHeader, pSecretaria, X509, vReflectionEvt, vCabecalhoEvt, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         }
                         break;
-                    case 21:
+                    case (int)TpcnEnvio.pnfeConsultaNfeDest:
                         //'nfeConsultaNFDest
 
                         Assembly vAssemblyConsultaNFe;
@@ -1346,7 +1346,7 @@ namespace LorneNor
 
                         vRespostaWS = ProcessaNfe(vProcesso, vUrl, vXMLBody, vXMLHeader, pSecretaria, X509, vReflectionConsultaNFe, vCabecalhoConsultaNFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
-                    case 22:
+                    case (int)TpcnEnvio.pnfeDownloadNF:
                         //'nfeDownloadNF
 
                         Assembly vAssemblyDownloadNFe;
@@ -1392,7 +1392,7 @@ namespace LorneNor
 
                             vRespostaWS = ProcessaCte(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionEvtCTe, vCabecalhoEvtCTe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
-                    case 24:
+                    case (int)TpcnEnvio.pmdfeRecepcaoLote:
                         //'mdfeRecepcaoLote
 
                         Assembly vAssemblyRecepcaoMDFe;
@@ -1409,7 +1409,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaMDFe(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRecepcaoMDFe, vCabecalhoRecepcaoMDFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 25:
+                    case (int)TpcnEnvio.pmdfeRetRecepcao:
                         //'mdfeRetRecepcao
                         Assembly vAssemblyRetRecepcaoMDFe;
                         Type vReflectionRetRecepcaoMDFe, vCabecalhoRetRecepcaoMDFe;
@@ -1425,7 +1425,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaMDFe(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRetRecepcaoMDFe, vCabecalhoRetRecepcaoMDFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 26:
+                    case (int)TpcnEnvio.pmdfeConsultaMDF:
                         //'mdfeConsultaMDF
                         Assembly vAssemblyConsultaMDFe;
                         Type vReflectionConsultaMDFe, vCabecalhoConsultaMDFe;
@@ -1441,7 +1441,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaMDFe(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionConsultaMDFe, vCabecalhoConsultaMDFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 27:
+                    case (int)TpcnEnvio.pmdfeRecepcaoEvento:
                         //'mdfeRecepcaoEvento
                         Assembly vAssemblyRecepcaoEventoMDFe;
                         Type vReflectionRecepcaoEventoMDFe, vCabecalhoRecepcaoEventoMDFe;
@@ -1457,7 +1457,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaMDFe(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionRecepcaoEventoMDFe, vCabecalhoRecepcaoEventoMDFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 28:
+                    case (int)TpcnEnvio.pmdfeStatusServicoMDF:
                         //'mdfeStatusServicoMDF
                         Assembly vAssemblyStatusServicoMDFe;
                         Type vReflectionStatusServicoMDFe, vCabecalhoStatusServicoMDFe;
@@ -1473,7 +1473,7 @@ namespace LorneNor
                         vRespostaWS = ProcessaMDFe(vProcesso, vUrl, vXMLBody, vXMLHeader, X509, vReflectionStatusServicoMDFe, vCabecalhoStatusServicoMDFe, pDefaultProxy, pEnderecoProxy, pUsuarioProxy, pSenhaProxy);
                         break;
 
-                    case 29:
+                    case (int)TpcnEnvio.pnfeDistDFeInteresse:
                         // NFeDistDFeInteresse
                         Assembly v4AssemblyDistribuicao;
                         Type v4ReflectionDistribuicao;
@@ -1500,7 +1500,7 @@ namespace LorneNor
                         }
                         break;
 
-                    case 34:
+                    case (int)TpcnEnvio.pcteRecepcaoOS:
 
                         Assembly vAssemblyCTeOS;
                         Type vReflectionCTeOS, vCabecalhoCTeOS;
