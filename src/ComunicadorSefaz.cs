@@ -166,7 +166,7 @@ namespace LorneNor
         {
             try
             {
-                System.Net.IPHostEntry vResultado = System.Net.Dns.GetHostByName("www.google.com");
+                System.Net.Dns.GetHostByName("www.google.com");
                 return "Conexão OK";
             }
             catch
@@ -181,20 +181,20 @@ namespace LorneNor
             System.Security.Cryptography.X509Certificates.X509Certificate2 vCertificado = X509Utilities.GetCertificateBySubject(pCertificado);
             HttpWebRequest vClient;
             vClient = (HttpWebRequest)HttpWebRequest.Create(pHostWebService);
-            WebProxy webproxy1;
+            WebProxy vProxy;
             if (pDefaultProxy == "S")
             {
-                webproxy1 = System.Net.WebProxy.GetDefaultProxy();
-                webproxy1.Credentials = CredentialCache.DefaultCredentials;
+                vProxy = System.Net.WebProxy.GetDefaultProxy();
+                vProxy.Credentials = CredentialCache.DefaultCredentials;
             }
             else
             { 
-                webproxy1 = new System.Net.WebProxy();
+                vProxy = new System.Net.WebProxy();
                 Uri vProxyAddress = new Uri(pEnderecoProxy);
-                webproxy1.Address = vProxyAddress;
-                webproxy1.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
+                vProxy.Address = vProxyAddress;
+                vProxy.Credentials = new NetworkCredential(pUsuarioProxy, pSenhaProxy);
             }
-            vClient.Proxy = webproxy1;
+            vClient.Proxy = vProxy;
             if (vProblemaTLS == false)
             {
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;

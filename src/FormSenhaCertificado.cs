@@ -29,7 +29,7 @@ namespace LorneNor
         {
             // Keeps Confirm disabled while the box is empty, so the dialog never returns OK with a
             // blank password.
-            Bo_Confirma.Enabled = Ed_SenhaCertificado.Text == "" ? false : true;
+            Bo_Confirma.Enabled = Ed_SenhaCertificado.Text != "";
         }
     }
 }

@@ -123,10 +123,10 @@ namespace LorneNor
 
                 // Binary, case-sensitive comparison. Only the first certificate with a matching
                 // subject is removed; others with the same subject stay.
-                foreach (X509Certificate2 lCertficadoLocalizado in lStore.Certificates)
-                    if (lCertficadoLocalizado.Subject == lSubjectCertificado)
+                foreach (X509Certificate2 lCertificadoLocalizado in lStore.Certificates)
+                    if (lCertificadoLocalizado.Subject == lSubjectCertificado)
                     {
-                        lCertificado = lCertficadoLocalizado;
+                        lCertificado = lCertificadoLocalizado;
                         break;
                     }
 

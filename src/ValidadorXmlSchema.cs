@@ -1277,7 +1277,7 @@ namespace LorneNor
 
             try
             {
-                XmlSchemaSet objeschemaSet = new XmlSchemaSet();
+                XmlSchemaSet objSchemaSet = new XmlSchemaSet();
                 string xVersao;
                 if (pVersao == "")
                 {
@@ -1311,12 +1311,12 @@ namespace LorneNor
                 // directly, because its message building reads these fields.
                 objValidator.vXMLString = pXmldoc.OuterXml;
 
-                objeschemaSet.Add("http://www.portalfiscal.inf.br/mdfe", vSchemaLocation);
+                objSchemaSet.Add("http://www.portalfiscal.inf.br/mdfe", vSchemaLocation);
                 // Compile loads the file and any included schemas now, so a broken schema fails
                 // here and is reported through the catch as a message.
-                objeschemaSet.Compile();
+                objSchemaSet.Compile();
 
-                if (!objValidator.ValidXml(pXmldoc, @"http://www.portalfiscal.inf.br/mdfe", ref objeschemaSet))
+                if (!objValidator.ValidXml(pXmldoc, @"http://www.portalfiscal.inf.br/mdfe", ref objSchemaSet))
                 {
                     ptxtMsg = objValidator.Msg;
                     return false;
@@ -1382,7 +1382,7 @@ namespace LorneNor
 
             try
             {
-                XmlSchemaSet objeschemaSet = new XmlSchemaSet();
+                XmlSchemaSet objSchemaSet = new XmlSchemaSet();
                 string xVersao;
                 if (pVersao == "")
                 {
@@ -1414,10 +1414,10 @@ namespace LorneNor
                 objValidator.vSchemaNameSpace = "http://www.portalfiscal.inf.br/cte";
                 objValidator.vXMLString = pXmldoc.OuterXml;
 
-                objeschemaSet.Add("http://www.portalfiscal.inf.br/cte", vSchemaLocation);
-                objeschemaSet.Compile();
+                objSchemaSet.Add("http://www.portalfiscal.inf.br/cte", vSchemaLocation);
+                objSchemaSet.Compile();
 
-                if (!objValidator.ValidXml(pXmldoc, @"http://www.portalfiscal.inf.br/cte", ref objeschemaSet))
+                if (!objValidator.ValidXml(pXmldoc, @"http://www.portalfiscal.inf.br/cte", ref objSchemaSet))
                 {
                     ptxtMsg = objValidator.Msg;
                     return false;
