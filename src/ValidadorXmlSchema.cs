@@ -536,8 +536,6 @@ namespace LorneNor
 
             try
             {
-                int xPos;
-                int xLength;
                 XmlNodeList xTag = doc.GetElementsByTagName("infNFe", "http://www.portalfiscal.inf.br/nfe");
 
                 if (xTag.Count == 0)
