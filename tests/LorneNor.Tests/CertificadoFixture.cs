@@ -46,8 +46,10 @@ namespace LorneNor.Tests
                               "\nrand_serial=yes\ndefault_md=sha256\npreserve=yes\npolicy=politica\n" +
                               "[politica]\ncountryName=optional\norganizationName=optional\ncommonName=supplied\n" +
                               "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
-            // O repositório do Mono não devolve a chave privada quando o expoente D começa por um
-            // byte zero: essas chaves são sorteadas de novo.
+            // O repositório do Mono muitas vezes não devolve a chave privada quando D, DP ou DQ
+            // começa por um byte zero: essas chaves (e, por precaução, as de InverseQ com zero
+            // inicial) são sorteadas de novo.
+            RSAParameters vChave;
             do
             {
                 File.WriteAllText(vBase + ".idx", "");
@@ -58,8 +60,9 @@ namespace LorneNor.Tests
                         " -enddate " + (pFim ?? DateTime.UtcNow.AddDays(365)).ToString("yyyyMMddHHmmss") + "Z -extensions v3");
                 Openssl("pkcs12 -export -in " + vBase + ".pem -inkey " + vBase + ".key -out " + vBase + ".pfx -passout pass:" + Senha +
                         " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+                vChave = ((RSA)new X509Certificate2(vBase + ".pfx", Senha, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
             }
-            while (((RSA)new X509Certificate2(vBase + ".pfx", Senha, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true).D[0] == 0);
+            while (vChave.D[0] == 0 || vChave.DP[0] == 0 || vChave.DQ[0] == 0 || vChave.InverseQ[0] == 0);
             return vBase + ".pfx";
         }
 
