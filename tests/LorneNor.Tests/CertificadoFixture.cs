@@ -47,8 +47,7 @@ namespace LorneNor.Tests
                               "[politica]\ncountryName=optional\norganizationName=optional\ncommonName=supplied\n" +
                               "[req]\ndistinguished_name=dn\n[dn]\n[v3]\n" + pExtensoes + "\n");
             // O repositório do Mono muitas vezes não devolve a chave privada quando D, DP ou DQ
-            // começa por um byte zero: essas chaves (e, por precaução, as de InverseQ com zero
-            // inicial) são sorteadas de novo.
+            // começa por um byte zero: essas chaves são sorteadas de novo.
             RSAParameters vChave;
             do
             {
@@ -62,7 +61,7 @@ namespace LorneNor.Tests
                         " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
                 vChave = ((RSA)new X509Certificate2(vBase + ".pfx", Senha, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
             }
-            while (vChave.D[0] == 0 || vChave.DP[0] == 0 || vChave.DQ[0] == 0 || vChave.InverseQ[0] == 0);
+            while (vChave.D[0] == 0 || vChave.DP[0] == 0 || vChave.DQ[0] == 0);
             return vBase + ".pfx";
         }
 
